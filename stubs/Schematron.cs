@@ -14,6 +14,7 @@ using System.Xml.Schema;
 using System.Xml.XPath;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Torvirix.Utilities.XmlHelper;
 
 namespace Torvirix.Rp.Schematron
 {
@@ -86,7 +87,7 @@ namespace Torvirix.Rp.Schematron
                                 continue;
                             var message = Message(check, nodeNavigator, ns);
                             result.SchematronErrors.Add(message);
-                            AddIssue(result.SchematronResults, message, test, Location(node),
+                            AddIssue(result.SchematronResults, message, test, XmlHelper.FindXPath(node),
                                      check.HasAttribute("flag") ? check.GetAttribute("flag") : check.GetAttribute("role"));
                         }
                     }
@@ -143,17 +144,6 @@ namespace Torvirix.Rp.Schematron
                     text.Append(part.InnerText);
             }
             return text.ToString().Trim();
-        }
-
-        private static string Location(XmlNode node)
-        {
-            var path = "";
-            for (; node is XmlElement element; node = node.ParentNode)
-            {
-                var index = 1 + element.ParentNode.ChildNodes.OfType<XmlElement>().TakeWhile(e => e != element).Count(e => e.Name == element.Name);
-                path = "/" + element.Name + "[" + index + "]" + path;
-            }
-            return path;
         }
 
         private static void AddIssue(XmlDocument results, string message, string test, string context, string flag)

@@ -11,6 +11,7 @@ using System.Numerics;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Ionic.Zip;
+using Torvirix.VendorLibrary.Common;
 
 namespace Torvirix.VendorLibrary.Common
 {
@@ -32,6 +33,12 @@ namespace Torvirix.VendorLibrary.Common
 
 namespace Torvirix.VendorLibrary.MHR.Common
 {
+    /// <summary>
+    /// The project imports this namespace but calls nothing in it; a namespace needs a type to exist.
+    /// </summary>
+    internal static class NamespaceHolder
+    {
+    }
 }
 
 namespace Torvirix.VendorLibrary.PCEHR

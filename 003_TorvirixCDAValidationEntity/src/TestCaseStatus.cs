@@ -1,5 +1,6 @@
 /*
- * Possible test case grades; only Pass, Fail and Warning feed the roll-up counts.
+ * Possible test case grades; only Pass, Fail and Warning feed the roll-up counts;
+ * Skipped marks a check that could not run on the value found.
  */
 namespace Torvirix.CDAValidation.Entity
 {
@@ -12,6 +13,7 @@ namespace Torvirix.CDAValidation.Entity
         Pass,
         Fail,
         Warning,
-        NotApplicable
+        NotApplicable,
+        Skipped
     }
 }

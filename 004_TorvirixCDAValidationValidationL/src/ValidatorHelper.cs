@@ -9,6 +9,7 @@ using Torvirix.VendorLibrary.MHR.Common;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using DateTimeStyles = System.Globalization.DateTimeStyles;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -452,7 +453,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             var dates = DateTimeStyles.None;
             DateTime d1;
             bool result = false;
-            if (!DateTime.TryParseExact(val, DateTimeStyles, provider, dates, out d1))
+            if (!DateTime.TryParseExact(val, Constants.DateTimeStyles, provider, dates, out d1))
             {
                 return false;
             }
@@ -460,7 +461,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             if (attr != null)
             {
                 DateTime d2;
-                if (DateTime.TryParseExact(attr, DateTimeStyles, provider, dates, out d2))
+                if (DateTime.TryParseExact(attr, Constants.DateTimeStyles, provider, dates, out d2))
                 {
                     if (d2 == d1)
                     {
@@ -485,7 +486,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             var dates = DateTimeStyles.None;
             DateTime d1;
 
-            if (!DateTime.TryParseExact(attr, DateTimeStyles, provider, dates, out d1))
+            if (!DateTime.TryParseExact(attr, Constants.DateTimeStyles, provider, dates, out d1))
             {
                 return false;
             }
@@ -503,13 +504,13 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             foreach (string precondVal in preConditionValues)
             {
                 DateTime df;
-                if (DateTime.TryParseExact(precondVal, DateTimeStyles, provider, dates, out df))
+                if (DateTime.TryParseExact(precondVal, Constants.DateTimeStyles, provider, dates, out df))
                 {
                     dts.Add(df);
                 }
             }
 
-            if (DateTime.TryParseExact(attr, DateTimeStyles, provider, dates, out d1))
+            if (DateTime.TryParseExact(attr, Constants.DateTimeStyles, provider, dates, out d1))
             {
                 foreach (DateTime precondValDate in dts)
                 {
@@ -683,12 +684,12 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             string begin = dateRange[0].Trim();
             string end = dateRange[1].Trim();
 
-            if (!DateTime.TryParseExact(begin, DateTimeStyles, provider, dates, out beginDate))
+            if (!DateTime.TryParseExact(begin, Constants.DateTimeStyles, provider, dates, out beginDate))
             {
                 return false;
             }
 
-            if (!DateTime.TryParseExact(end, DateTimeStyles, provider, dates, out endDate))
+            if (!DateTime.TryParseExact(end, Constants.DateTimeStyles, provider, dates, out endDate))
             {
                 return false;
             }
@@ -846,7 +847,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                     int c = 0;
                     foreach (XmlElement m in message)
                     {
-                        string path = m.FindXPath();
+                        string path = XmlHelper.FindXPath(m);
                         XmlNodeList context = m.GetElementsByTagName("context");
                         XmlNodeList isocontext = m.GetElementsByTagName("isocontext");
                         if (context.Count != 0)
