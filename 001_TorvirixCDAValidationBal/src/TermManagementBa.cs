@@ -1249,7 +1249,7 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         private void CreateAndBulkCreatePbsFile()
         {
-            var outfilename = "c:\\temp\\pbs-code-" + this._currentVersion + ".json";
+            var outfilename = Path.Combine(Path.GetTempPath(), "pbs-code-" + this._currentVersion + ".json");
             string xpath = "//pbs3:prescribing-rule";
             BulkSaveFromXML(_conceptFileName, "Concepts", xpath, "pbs3:code", "pbs3:preferred-term", "pbs3:effective", 4, outfilename);
         }
@@ -1283,13 +1283,13 @@ namespace Torvirix.CDAValidation.Bal
                     // The preferred term is used as both the display and the definition.
                     var conceptDef = new CodeSystem.ConceptDefinitionComponent {Code = code, Display = title, Definition = title};
                     codeSystem.Concept.Add(conceptDef);
-                    System.IO.File.AppendAllText("c:\\temp\\pbs-items1.txt", code + System.Environment.NewLine);
+                    System.IO.File.AppendAllText(Path.Combine(Path.GetTempPath(), "pbs-items1.txt"), code + System.Environment.NewLine);
                 }
                 else
                 {
                     // This branch also receives codes whose effective element is missing, not just
                     // short codes.
-                    System.IO.File.AppendAllText("c:\\temp\\pbs-items-small.txt", code + System.Environment.NewLine);
+                    System.IO.File.AppendAllText(Path.Combine(Path.GetTempPath(), "pbs-items-small.txt"), code + System.Environment.NewLine);
                 }
             }
 
@@ -1349,7 +1349,7 @@ namespace Torvirix.CDAValidation.Bal
             codeSystem.ValueSet = "http://terminology.hl7.org.au/ValueSet/pbs-item";
             codeSystem.Compositional = false;
             codeSystem.VersionNeeded = false;
-            codeSystem.Content = CodeSystem.CodeSystemContentMode.Complete;
+            codeSystem.Content = CodeSystemContentMode.Complete;
             // Must stay after the loop so that Count equals the number of concepts actually added.
             codeSystem.Count = codeSystem.Concept.Count;
 

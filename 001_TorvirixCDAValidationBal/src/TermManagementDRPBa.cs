@@ -369,8 +369,8 @@ namespace Torvirix.CDAValidation.Bal
             else if (dataType == "SNOMED")
             {
                 CreateAndBulkLoadRF2TempTable();
-                // LoadSnomedRefsets only lists the refset files. The per-refset work happens in
-                // CopySnomedDataIntoConceptTable, which also copies the AMT product tables.
+                // LoadSnomedRefsets stages the refset files; CopySnomedDataIntoConceptTable then
+                // copies them, and also the AMT product tables.
                 List<RefSet> refsets = LoadSnomedRefsets(fileFolderName);
                 CopySnomedDataIntoConceptTable(refsets);
                 // A SNOMED load also imports the MegaMap mapping files when they are in the same
@@ -433,20 +433,47 @@ namespace Torvirix.CDAValidation.Bal
             return;
         }
 
+        /// <summary>
+        /// Recreates the Concepts, Descriptions and Language staging tables and loads the active
+        /// snapshot rows (5, 9 and 7 columns) before indexing Descriptions.
+        /// </summary>
         private void CreateAndBulkLoadRF2TempTable()
         {
             string strSQL = "";
+            foreach (string table in new[] { "Concepts", "Descriptions", "Relationships", "Language" })
+            {
+                DropConceptsTableIfExists(table);
+            }
+            for (int i = 1; i <= 3; i++)
+            {
+                strSQL = (new StreamReader("Resources\\CreateSnomedTempTables" + i + ".sql").ReadToEnd());
+                _dbHelper.ExecuteNonQuery(strSQL);
+            }
+            BulkInsertFromCSV(_conceptFileName, "Concepts", '\t', 5, true, 3);
+            BulkInsertFromCSV(_descriptionFileName, "Descriptions", '\t', 9, true, 3);
+            BulkInsertFromCSV(_languageFile, "Language", '\t', 7, true, 3);
+            strSQL = "CREATE NONCLUSTERED INDEX iDescriptions1 ON Descriptions (CONCEPTID)";
+            _dbHelper.ExecuteNonQuery(strSQL);
         }
 
         /// <summary>
-        /// Returns the refset list unchanged; the table work for SNOMED refsets is done in
-        /// CopySnomedDataIntoConceptTable.
+        /// Stages each refset file in its own table, stamped with its label, and returns the list
+        /// so that CopySnomedDataIntoConceptTable copies the same set.
         /// </summary>
         private List<RefSet> LoadSnomedRefsets(string fileFolderName)
         {
             string strSQL = "";
             List<RefSet> refsets = GetSnomedRefSetList(fileFolderName);
-
+            foreach (var rs in refsets)
+            {
+                string tablename = rs.RefSetCode.Substring(0, rs.RefSetCode.IndexOf("(")).Replace(" ", "");
+                string option = tablename == "ARTGID" ? "1" : tablename == "UnitOfUseQuantity" ? "2" : tablename == "AssociationReference" ? "3" : tablename == "SubstanceMap" ? "4" : "";
+                DropConceptsTableIfExists(tablename);
+                strSQL = (new StreamReader("Resources\\CreateSnomedRefSetTable" + option + ".sql").ReadToEnd());
+                _dbHelper.ExecuteNonQuery((new Regex("#tablename#")).Replace(strSQL, tablename));
+                BulkInsertFromCSV(rs.FileName, tablename, '\t', option == "1" || option == "3" ? 7 : option == "2" ? 9 : option == "4" ? 8 : 6, true, 3, true);
+                _dbHelper.ExecuteNonQuery(string.Format("UPDATE {0} SET RefSet = '{1}'", tablename, rs.RefSetCode));
+            }
             return refsets;
         }
 

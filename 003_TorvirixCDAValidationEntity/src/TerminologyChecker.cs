@@ -103,7 +103,7 @@ namespace TerminologyChecker
             {
                 DisplayName = row["displayName"] as string,
                 ReferenceSet = row["referenceSet"] as string,
-                CaseSensitive = row["caseSensitive"] != DBNull.Value && Convert.ToBoolean(row["caseSensitive"])
+                CaseSensitive = row["caseSensitive"].ToString() == "1" || row["caseSensitive"].ToString().Equals("true", StringComparison.OrdinalIgnoreCase)
             }).ToList();
         }
     }

@@ -17,7 +17,7 @@ using Newtonsoft.Json;
 namespace Torvirix.CDAValidation.ValidationLibrary {
     public class ValidationService {
 
-        private static string url = "https://cda-checker.example/ValidationService/Api/CheckCDA";
+        private static string url = System.Configuration.ConfigurationManager.AppSettings["ValidationServiceUrl"] ?? "https://cda-checker.example/ValidationService/Api/CheckCDA";
 
         /// <summary>
         /// Reading the file and writing the request body happen outside the try, so errors there

@@ -1,0 +1,1 @@
+CREATE TABLE Concepts (CONCEPTID nvarchar(255), CONCEPTSTATUS nvarchar(255), FULLYSPECIFIEDNAME nvarchar(255), CTV3ID nvarchar(255), SNOMEDID nvarchar(255), ISPRIMITIVE nvarchar(255), CONCEPTUUID nvarchar(255), EFFECTIVETIME nvarchar(255), MODULEID nvarchar(255))

@@ -1,0 +1,2 @@
+INSERT INTO tbl_conceptqry (code, codesystem, codesystemname, codesystemversion, displayName, referenceSet, caseSensitive)
+SELECT code, '1.2.36.1.2001.1005.22', 'Australian PBS Code', '#version#', title, '', '0' FROM Concepts WHERE code LIKE '_____%'

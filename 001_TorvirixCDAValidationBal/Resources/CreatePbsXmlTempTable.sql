@@ -1,0 +1,1 @@
+CREATE TABLE Concepts (code nvarchar(255), title nvarchar(4000))

@@ -1,0 +1,1 @@
+CREATE TABLE #tablename# (ID nvarchar(255), EFFECTIVETIME nvarchar(255), ACTIVE nvarchar(255), MODULEID nvarchar(255), REFSETID nvarchar(255), REFERENCEDCOMPONENTID nvarchar(255), UNITID nvarchar(255), OPERATORID nvarchar(255), VALUE nvarchar(255), RefSet nvarchar(255))

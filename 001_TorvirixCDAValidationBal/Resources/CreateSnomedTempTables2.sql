@@ -1,0 +1,1 @@
+CREATE TABLE Descriptions (ID nvarchar(255), EFFECTIVETIME nvarchar(255), ACTIVE nvarchar(255), MODULEID nvarchar(255), CONCEPTID nvarchar(255), LANGUAGECODE nvarchar(255), TYPEID nvarchar(255), TERM nvarchar(4000), CASESIGNIFICANCEID nvarchar(255))

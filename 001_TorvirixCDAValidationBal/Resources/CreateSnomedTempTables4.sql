@@ -1,0 +1,1 @@
+CREATE TABLE Relationships (ID nvarchar(255), EFFECTIVETIME nvarchar(255), ACTIVE nvarchar(255), MODULEID nvarchar(255), SOURCEID nvarchar(255), DESTINATIONID nvarchar(255), RELATIONSHIPGROUP nvarchar(255), TYPEID nvarchar(255), CHARACTERISTICTYPEID nvarchar(255), MODIFIERID nvarchar(255))
