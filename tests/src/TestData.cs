@@ -148,6 +148,7 @@ namespace Torvirix.CDAValidation.Tests
         {
             var root = Folder(name + "_20240131");
             var snapshot = Path.Combine(root, "RF2Release", "Snapshot");
+            Directory.CreateDirectory(Path.Combine(snapshot, "Refset", "Map"));
             Rows(Path.Combine(snapshot, "Terminology", "sct2_Concept_Snapshot_AU1000036_20240131.txt"),
                 Row(SnomedConcept, "20240131", 1, 1, 2), Row("111", "20240131", 0, 1, 2));
             Rows(Path.Combine(snapshot, "Terminology", "sct2_Description_Snapshot-en-AU_AU1000036_20240131.txt"),
