@@ -99,7 +99,7 @@ namespace Torvirix.CDAValidation.Bal
                 result.Add(res);
             };
 
-            _dbHelper.ExecuteReader(sql, action);
+            _dbHelper.ExecuteReader(sql, action, parameters);
             return result;
         }
 
