@@ -5,6 +5,8 @@
  */
 using System;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Ionic.Zip;
 using Torvirix.CDAValidation.Bal;
 using Torvirix.CDAValidation.Entity;
@@ -24,7 +26,7 @@ namespace Torvirix.CDAValidation.Example
             var package = Path.Combine(data, "package");
             Directory.CreateDirectory(Path.Combine(package, "TEMPLATE", "VALDN", "templates"));
             Directory.CreateDirectory(Path.Combine(package, "TEMPLATE", "DEFN"));
-            var cda = Path.Combine(data, "Referral_1A.xml");
+            var cda = Path.Combine(data, "Referral_1A_CDA.xml");
 
             var release = Path.Combine(data, "SNOMED_20240131");
             var import = new TermManagementBa(TerminologyDb);
@@ -48,12 +50,27 @@ namespace Torvirix.CDAValidation.Example
             var schematron = new ValidatorBase("Referral", package, Path.Combine(data, "schematron.xml"), cda, level);
             schematron.Validate(true);
             context.SchematronValidationResult = schematron.Result;
-            Console.WriteLine("Schematron errors: " + schematron.Result.TotalErrorCount);
+            Console.WriteLine("Schematron errors: " + schematron.Result.TotalErrorCount + ", report " + schematron.Result.ResultFileName);
+
+            // A file that is not XML is reported in a message box, closed here after a second.
+            var invalid = Path.Combine(data, "invalid.xml");
+            File.WriteAllText(invalid, "<ClinicalDocument>");
+            var closer = new Timer { Interval = 1000 };
+            closer.Tick += (sender, args) => Application.OpenForms.Cast<Form>().ToList().ForEach(form =>
+            {
+                Console.WriteLine("Message box: " + form.Text);
+                form.Close();
+            });
+            closer.Start();
+            var broken = new ValidatorBase("Referral", package, Path.Combine(data, "invalid-report.xml"), invalid, level);
+            Console.WriteLine("Invalid file passes: " + broken.Validate(false));
+            closer.Stop();
 
             context.OtherTerminologyValidationResult = new OtherTerminologyValidator().Validate(context);
             foreach (var test in context.OtherTerminologyValidationResult.TestCases)
                 if (test.Status != TestCaseStatus.NotRun)
                     Console.WriteLine("Terminology " + test.Name + ": " + test.Status + " " + test.ErrorMessage);
+            Console.WriteLine("Terminology report: " + context.OtherTerminologyValidationResult.ResultFileName);
 
             CsvReport.AppendResults(context, true);
             Console.WriteLine("Run report: " + Path.Combine(data, "report.tsv"));

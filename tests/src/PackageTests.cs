@@ -5,6 +5,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using System.Xml;
 using Torvirix.CDAValidation.Entity;
 using Torvirix.CDAValidation.ValidationLibrary;
@@ -103,6 +105,8 @@ namespace Torvirix.CDAValidation.Tests
             Assert.Equal("1B", ValidatorHelper.GetConformanceLevel(cda));
             Assert.Equal("3A", ValidatorHelper.GetConformanceLevel("case-3A.zip"));
             Assert.Equal("??", ValidatorHelper.GetConformanceLevel("case.zip"));
+            var referral = new CDAMessageType { MessageType = "Referral", TemplateId = "1.2.36.1.2001.1001.101.100.1002.136" };
+            Assert.Same(referral, ValidatorHelper.GetProduct(cda, new List<CDAMessageType> { new CDAMessageType { TemplateId = "1.2.3" }, referral }));
             Assert.Equal("c:\\work\\in.zip.xml", ValidatorHelper.MakeXmlFileName("d:\\cases\\in.zip", "c:\\work"));
 
             var doc = new XmlDocument();
@@ -119,6 +123,12 @@ namespace Torvirix.CDAValidation.Tests
             Assert.True(ValidatorHelper.ValidateString("Dr Jan Citizen", "Citizen", false, null));
             Assert.True(ValidatorHelper.ValidateString("anything", "*", true, null));
             Assert.False(ValidatorHelper.ValidateString(null, "*", true, null));
+
+            var address = XElement.Parse("<addr xmlns='urn:hl7-org:v3' use='H'><city>Sydney</city><streetAddressLine>1 Main St</streetAddressLine><postalCode>2000</postalCode></addr>");
+            var node = new XPathNode();
+            Assert.True(ValidatorHelper.ValidateAddress(address, "(@use|H) 1 Main St, Sydney 2000", node));
+            Assert.Equal("(@use|H)1 Main StSydney2000", node.ComparisonStrings.Single());
+            Assert.False(ValidatorHelper.ValidateAddress(address, "1 Main St Sydney 2000", node));
 
             Assert.True(ValidatorHelper.ValidateDate("20240131", "20240131"));
             Assert.False(ValidatorHelper.ValidateDate("20240131", "20240201"));
