@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torvirix.Rp.Schematron;
@@ -33,19 +32,21 @@ namespace Torvirix.Stubs
         public void Start()
         {
             _listener.Start();
-            new Thread(() =>
+            _listener.BeginGetContext(Accept, null);
+        }
+
+        // Requests are taken asynchronously: no thread of this service stays blocked after Dispose.
+        private void Accept(IAsyncResult result)
+        {
+            try
             {
-                while (_listener.IsListening)
-                {
-                    try
-                    {
-                        Handle(_listener.GetContext());
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-            }) { IsBackground = true }.Start();
+                var context = _listener.EndGetContext(result);
+                _listener.BeginGetContext(Accept, null);
+                Handle(context);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         private void Handle(HttpListenerContext context)
@@ -82,6 +83,7 @@ namespace Torvirix.Stubs
 
             var bytes = Encoding.UTF8.GetBytes(answer);
             context.Response.StatusCode = (int)status;
+            context.Response.KeepAlive = false;
             context.Response.ContentType = "application/json; charset=utf-8";
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
