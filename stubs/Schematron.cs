@@ -73,7 +73,7 @@ namespace Torvirix.Rp.Schematron
                 foreach (var rule in Elements(pattern, "rule"))
                 {
                     var context = rule.GetAttribute("context");
-                    var path = context.StartsWith("/") ? context : "//" + context;
+                    var path = Anchor(context);
                     foreach (XmlNode node in document.SelectNodes(path, ns))
                     {
                         if (!fired.Add(node))
@@ -116,6 +116,36 @@ namespace Torvirix.Rp.Schematron
                 ResolveIncludes(included.DocumentElement, path);
                 include.ParentNode.ReplaceChild(root.OwnerDocument.ImportNode(included.DocumentElement, true), include);
             }
+        }
+
+        /// <summary>
+        /// Makes a rule context a path from the root: each branch of a union that is not already
+        /// absolute matches its elements anywhere in the document.
+        /// </summary>
+        private static string Anchor(string context)
+        {
+            var branches = new List<string>();
+            int depth = 0, start = 0;
+            char quote = '\0';
+            for (int i = 0; i < context.Length; i++)
+            {
+                var c = context[i];
+                if (quote != '\0')
+                    quote = c == quote ? '\0' : quote;
+                else if (c == '\'' || c == '"')
+                    quote = c;
+                else if (c == '[' || c == '(')
+                    depth++;
+                else if (c == ']' || c == ')')
+                    depth--;
+                else if (c == '|' && depth == 0)
+                {
+                    branches.Add(context.Substring(start, i - start));
+                    start = i + 1;
+                }
+            }
+            branches.Add(context.Substring(start));
+            return string.Join(" | ", branches.Select(b => b.Trim()).Select(b => b.StartsWith("/") ? b : "//" + b));
         }
 
         private static XPathExpression Compile(string xpath, XmlNamespaceManager ns)

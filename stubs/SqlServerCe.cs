@@ -110,7 +110,7 @@ namespace System.Data.SqlServerCe
         /// </summary>
         internal SqliteCommand ToSqlite()
         {
-            var sql = Regex.Replace(CommandText, @"information_schema\.tables", "(SELECT name AS table_name FROM sqlite_master WHERE type = 'table')", RegexOptions.IgnoreCase);
+            var sql = Regex.Replace(CommandText, @"information_schema\.tables", "(SELECT name COLLATE NOCASE AS table_name FROM sqlite_master WHERE type = 'table')", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bNONCLUSTERED\s+", "", RegexOptions.IgnoreCase);
             var cmd = new SqliteCommand(sql, Connection.Inner);
             foreach (var p in Parameters)

@@ -675,7 +675,7 @@ namespace Torvirix.CDAValidation.Bal
                         SqlCommand command = new SqlCommand();
                         command.Connection = conn;
 
-                        command.CommandText = $"DELETE FROM tbl_conceptqry WHERE codesystemname in ('{"PBS TO MPP (PTM)"}', '{"MMP TO WHO ATC (MTW)"}')";
+                        command.CommandText = $"DELETE FROM tbl_conceptqry WHERE codesystemname in ('{"PBS TO MPP (PTM)"}', '{"MPX TO WHO ATC (MTW)"}')";
                         command.ExecuteNonQuery();
 
                         foreach (FileSystemInfo file in files)

@@ -119,7 +119,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
 
         private static void WarningIssue(XmlDocument resultsXmlDoc, XmlElement termXml, string msg, string cntx)
         {
-            AddXmlIssue(resultsXmlDoc, "Not Run", termXml, msg, cntx);
+            AddXmlIssue(resultsXmlDoc, "Warning", termXml, msg, cntx);
             AddNotRunImage(resultsXmlDoc, termXml, "Warning.png");
         }
 

@@ -43,6 +43,9 @@ namespace Torvirix.CDAValidation.Tests
             Assert.True(probe.RefSetsExist("SNOMED", folder));
 
             var ba = Load("SNOMED", folder, "SNOMED CT-AU", "2.16.840.1.113883.6.96");
+            // Only the schema's tables remain; Relationships is the one LoadSingleFile below keeps.
+            var left = new SqlCeHelper(TestData.TerminologyDb).Fill("SELECT table_name FROM information_schema.tables WHERE table_name NOT LIKE 'tbl%' AND table_name NOT LIKE '%Resolution' AND table_name <> 'Relationships'");
+            Assert.Empty(left.Tables[0].Rows);
 
             var sct = $"code = '{TestData.SnomedConcept}' AND codesystemversion = '{version}' AND codesystemname = ";
             Assert.Equal(16, Count(sct + "'SNOMED CT-AU' AND referenceSet <> ''"));

@@ -57,8 +57,8 @@ namespace Torvirix.CDAValidation.Tests
         }
 
         /// <summary>
-        /// A template package whose ccd-1A.sch has one failing assert, one warning report, and an
-        /// assert that holds.
+        /// A template package whose ccd-1A.sch has one failing assert, one warning report, an
+        /// assert that holds, and a union-context assert that fails on the nested observation.
         /// </summary>
         public static string TemplatePackage(string name)
         {
@@ -71,6 +71,8 @@ namespace Torvirix.CDAValidation.Tests
                 "<assert test='cda:title'>A title is present</assert>" +
                 "<assert test='cda:effectiveTime'>The document has an effectiveTime</assert>" +
                 "<report test='cda:id/@extension' flag='WARNING'>Id extension <value-of select='cda:id/@extension'/> is set</report>" +
+                "</rule></pattern><pattern><rule context='cda:author | cda:observation'>" +
+                "<assert test='cda:code'>An observation has a code</assert>" +
                 "</rule></pattern></schema>");
             return root;
         }

@@ -28,10 +28,10 @@ namespace Torvirix.CDAValidation.Tests
 
             Assert.True(validator.Validate(true));
 
-            Assert.Equal(2, validator.Result.TotalErrorCount);
+            Assert.Equal(3, validator.Result.TotalErrorCount);
             var header = validator.Result.ResultXml.SelectSingleNode("/Report/ReportHeader");
             Assert.Equal("1", header["WarningCount"].InnerText);
-            Assert.Equal("1", header["IssuesCount"].InnerText);
+            Assert.Equal("2", header["IssuesCount"].InnerText);
             Assert.Equal("False", header["ResultOfTest"].InnerText);
             Assert.Contains("Id extension 42 is set", File.ReadAllText(reportFile));
 
@@ -61,7 +61,7 @@ namespace Torvirix.CDAValidation.Tests
                 service.Start();
 
                 var result = ValidationService.ValidateCdaUsingValidationService(cda, "ccd-1A");
-                Assert.Equal(2, result.SchematronErrors.Count);
+                Assert.Equal(3, result.SchematronErrors.Count);
                 Assert.Equal("WARNING", result.SchematronResults.SelectSingleNode("/issues/issue[2]/flag").InnerText);
 
                 Assert.Null(ValidationService.ValidateCdaUsingValidationService(cda, "ccd-9Z"));
@@ -115,6 +115,7 @@ namespace Torvirix.CDAValidation.Tests
             Assert.EndsWith("case1_Other_Terminology_Validations.xml", result.ResultFileName);
             Assert.True(File.Exists(result.ResultFileName));
             Assert.Contains("Other Terminology Validation", result.ResultXml.OuterXml);
+            Assert.Equal("Warning", result.ResultXml.SelectSingleNode("//Result[image/IMG/@src='Warning.png']/text()").Value);
         }
 
         [Fact]
