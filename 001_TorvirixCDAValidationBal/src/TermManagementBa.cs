@@ -64,7 +64,7 @@ namespace Torvirix.CDAValidation.Bal
             // tab-separated columns, skipping the header and keeping rows whose third column is
             // "1". _relationshipFileName is a public field that the caller must assign first.
             DropConceptsTableIfExists("Relationships");
-            var script1 = new StreamReader("Resources\\CreateSnomedTempTables4.sql").ReadToEnd();
+            var script1 = File.ReadAllText("Resources\\CreateSnomedTempTables4.sql");
             _dbHelper.ExecuteNonQuery(script1);
             BulkInsertFromCSV(_relationshipFileName, "Relationships", '\t', 10, true, 3, false);
         }
@@ -465,11 +465,11 @@ namespace Torvirix.CDAValidation.Bal
             DropConceptsTableIfExists("Relationships");
             DropConceptsTableIfExists("Language");
 
-            string script = new StreamReader("Resources\\CreateSnomedTempTables1.sql").ReadToEnd();
+            string script = File.ReadAllText("Resources\\CreateSnomedTempTables1.sql");
             _dbHelper.ExecuteNonQuery(script);
-            script = new StreamReader("Resources\\CreateSnomedTempTables2.sql").ReadToEnd();
+            script = File.ReadAllText("Resources\\CreateSnomedTempTables2.sql");
             _dbHelper.ExecuteNonQuery(script);
-            script = new StreamReader("Resources\\CreateSnomedTempTables3.sql").ReadToEnd();
+            script = File.ReadAllText("Resources\\CreateSnomedTempTables3.sql");
             _dbHelper.ExecuteNonQuery(script);
 
             BulkInsertFromCSV(_conceptFileName, "Concepts", '\t', 5, true, 3, false);
@@ -500,7 +500,7 @@ namespace Torvirix.CDAValidation.Bal
                 // special names, and no suffix (the base script) for all others.
                 var option = tname == "ARTGID" ? "1" : tname == "UnitOfUseQuantity" ? "2" : tname == "AssociationReference" ? "3" : tname == "SubstanceMap" ? "4" : "";
                 DropConceptsTableIfExists(tname);
-                var script = new StreamReader("Resources\\CreateSnomedRefSetTable" + option + ".sql").ReadToEnd();
+                var script = File.ReadAllText("Resources\\CreateSnomedRefSetTable" + option + ".sql");
                 var re = new Regex("#tablename#");
                 script = re.Replace(script, tname);
                 _dbHelper.ExecuteNonQuery(script);
@@ -664,7 +664,7 @@ namespace Torvirix.CDAValidation.Bal
                 if (refset.TableName != "")
                 {
                     var option = refset.TableName == "AssociationReference" ? "1" : refset.TableName == "SubstanceMap" ? "2" : ""; 
-                    var script = new StreamReader("Resources\\CreateSnomedTable" + option + ".sql").ReadToEnd();
+                    var script = File.ReadAllText("Resources\\CreateSnomedTable" + option + ".sql");
                     var re = new Regex("#version#");
                     script = re.Replace(script, _currentVersion);
                     var re1 = new Regex("#tablename#");
@@ -676,7 +676,7 @@ namespace Torvirix.CDAValidation.Bal
             }
 
             // just get rest in snomed table
-            var script2 = new StreamReader("Resources\\CreateSnomedFullTable.sql").ReadToEnd();
+            var script2 = File.ReadAllText("Resources\\CreateSnomedFullTable.sql");
             var re2 = new Regex("#version#");
             script2 = re2.Replace(script2, _currentVersion);
             _dbHelper.ExecuteNonQuery(script2);
@@ -686,7 +686,7 @@ namespace Torvirix.CDAValidation.Bal
 
         /// <summary>
         /// Runs only when exactly two MegaMap files are present; otherwise it does nothing. Any
-        /// exception is caught and discarded, so rows inserted before a failure stay in place.
+        /// exception reaches LoadData's caller; rows inserted before a failure stay in place.
         /// </summary>
         private void ImportCustomPBSMPPWHOFile(string fileFolderName)
         {
@@ -716,11 +716,12 @@ namespace Torvirix.CDAValidation.Bal
                             var codeSystem = fileEntry.Name.StartsWith("MegaMap_PBS_To_MPP") ? "1.2.36.1.2001.1005.22" : "2.16.840.1.113883.6.96";
                             cmd.CommandText = "tbl_conceptqry";
                             cmd.CommandType = CommandType.TableDirect;
+                            rs?.Dispose();
                             rs = cmd.ExecuteResultSet(ResultSetOptions.Updatable);
                             foreach (string line in lines)
                             {
                                 // Each line is "code~value". A line without '~' makes arr[1]
-                                // throw, which ends the whole import through the outer catch.
+                                // throw, which ends the whole import and fails LoadData.
                                 var arr = line.Split('~');
                                 // Values containing '!' or '|', or longer than 18 characters, are
                                 // skipped. For example, a value of 19 characters is dropped, while
@@ -754,6 +755,7 @@ namespace Torvirix.CDAValidation.Bal
             catch (Exception ex)
             {
                 var error = ex.Message;
+                throw;
             }
         }
 
@@ -791,9 +793,9 @@ namespace Torvirix.CDAValidation.Bal
             DropConceptsTableIfExists("Concepts");
             DropConceptsTableIfExists("Descriptions");
 
-            string script = new StreamReader("Resources\\CreateAmtv2TempTables1.sql").ReadToEnd();
+            string script = File.ReadAllText("Resources\\CreateAmtv2TempTables1.sql");
             _dbHelper.ExecuteNonQuery(script);
-            script = new StreamReader("Resources\\CreateAmtv2TempTables2.sql").ReadToEnd();
+            script = File.ReadAllText("Resources\\CreateAmtv2TempTables2.sql");
             _dbHelper.ExecuteNonQuery(script);
 
             BulkInsertFromCSV(_conceptFileName, "Concepts", '\t', 9, true, 0, false);
@@ -815,7 +817,7 @@ namespace Torvirix.CDAValidation.Bal
             {
                 var tname = string.Format("{0}", refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", ""));
                 DropConceptsTableIfExists(tname);
-                var script = new StreamReader("Resources\\CreateAmtv2RefSetTable.sql").ReadToEnd();
+                var script = File.ReadAllText("Resources\\CreateAmtv2RefSetTable.sql");
                 var re = new Regex("#tablename#");
                 script = re.Replace(script, tname);
                 _dbHelper.ExecuteNonQuery(script);
@@ -887,7 +889,7 @@ namespace Torvirix.CDAValidation.Bal
             foreach (var refset in refsetlist)
             {
                 // add new entries to database, and delete from temp table
-                var script = new StreamReader("Resources\\CreateAmtv2Table.sql").ReadToEnd();
+                var script = File.ReadAllText("Resources\\CreateAmtv2Table.sql");
                 var re = new Regex("#version#");
                 script = re.Replace(script, _currentVersion);
                 var re1 = new Regex("#tablename#");
@@ -924,7 +926,7 @@ namespace Torvirix.CDAValidation.Bal
             {
                 var tname = string.Format("{0}", refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", ""));
                 DropConceptsTableIfExists(tname);
-                var script = new StreamReader("Resources\\CreateSnomedRefSetTable.sql").ReadToEnd();
+                var script = File.ReadAllText("Resources\\CreateSnomedRefSetTable.sql");
                 var re = new Regex("#tablename#");
                 script = re.Replace(script, tname);
                 _dbHelper.ExecuteNonQuery(script);
@@ -995,7 +997,7 @@ namespace Torvirix.CDAValidation.Bal
             foreach (var refset in refsetlist)
             {
                 // add new entries to database, and delete from temp table
-                var script = new StreamReader("Resources\\CreateAmtTable.sql").ReadToEnd();
+                var script = File.ReadAllText("Resources\\CreateAmtTable.sql");
                 var re = new Regex("#version#");
                 script = re.Replace(script, _currentVersion);
                 var re1 = new Regex("#tablename#");
@@ -1039,7 +1041,7 @@ namespace Torvirix.CDAValidation.Bal
         {
             DropConceptsTableIfExists("Concepts");
 
-            string script = new StreamReader("Resources\\CreatePbsXmlTempTable.sql").ReadToEnd();
+            string script = File.ReadAllText("Resources\\CreatePbsXmlTempTable.sql");
             _dbHelper.ExecuteNonQuery(script);
 
             var xpath = "";
@@ -1055,17 +1057,17 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         private void CopyDataIntoConceptTable()
         {
-            var script = new StreamReader("Resources\\CreatePbsTable1.sql").ReadToEnd();
+            var script = File.ReadAllText("Resources\\CreatePbsTable1.sql");
             var re = new Regex("#version#");
             script = re.Replace(script, _currentVersion);
             _dbHelper.ExecuteNonQuery(script);
 
-            script = new StreamReader("Resources\\CreatePbsTable2.sql").ReadToEnd();
+            script = File.ReadAllText("Resources\\CreatePbsTable2.sql");
             var re1 = new Regex("#version#");
             script = re1.Replace(script, _currentVersion);
             _dbHelper.ExecuteNonQuery(script);
 
-            script = new StreamReader("Resources\\CreatePbsTable3.sql").ReadToEnd();
+            script = File.ReadAllText("Resources\\CreatePbsTable3.sql");
             var re2 = new Regex("#version#");
             script = re2.Replace(script, _currentVersion);
             _dbHelper.ExecuteNonQuery(script);

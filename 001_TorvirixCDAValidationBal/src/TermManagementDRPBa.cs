@@ -70,7 +70,7 @@ namespace Torvirix.CDAValidation.Bal
             DirectoryInfo localFile = new DirectoryInfo(folder);
             GetSnomedFiles(localFile);
             DropConceptsTableIfExists("Relationships");
-            string strSQL = (new StreamReader("Resources\\CreateSnomedTempTables4.sql").ReadToEnd());
+            string strSQL = (File.ReadAllText("Resources\\CreateSnomedTempTables4.sql"));
             _dbHelper.ExecuteNonQuery(strSQL);
             // The relationship file is read as 10 tab-separated columns with its header line
             // skipped. A row is inserted only when its third column is "1".
@@ -212,13 +212,12 @@ namespace Torvirix.CDAValidation.Bal
                 EscapeSqlLiteral(codesystemname), EscapeSqlLiteral(codesystemversion));
             DbHelper.ExecuteNonQuery(strSql);
 
-            // For SNOMED, AMT rows are also removed by version prefix rather than exact version.
-            // The prefix is the one GetVersionNumber builds for SNOMED folders, so every AMT row
-            // carrying it goes, whatever its date suffix.
+            // For SNOMED, the AMT rows that the SNOMED load stamped with the same version go too;
+            // other loaded SNOMED versions keep theirs.
             if (codesystemname == "SNOMED CT-AU")
             {
-                strSql = "DELETE FROM tbl_conceptqry WHERE codesystemname = 'Australian Medicines Terminology (AMT)' AND codeSystemVersion like 'http://snomed.info/sct/32506021000036107/version/%'";
-                DbHelper.ExecuteNonQuery(strSql);
+                strSql = "DELETE FROM tbl_conceptqry WHERE codesystemname = 'Australian Medicines Terminology (AMT)' AND codeSystemVersion = @version";
+                DbHelper.ExecuteNonQuery(strSql, new List<System.Data.Common.DbParameter> { new SqlParameter("@version", codesystemversion) });
             }
 
             strSql = string.Format("DELETE FROM tbl_codeSystems WHERE codesystemname = '{0}' AND codesystemversion = '{1}'",
@@ -240,11 +239,12 @@ namespace Torvirix.CDAValidation.Bal
         /// The AMT refset folders must yield exactly these counts for RefSetsExist to succeed.
         /// </summary>
         private const decimal ExpectedAMTv2RefsetCount = 7;
-        private const decimal ExpectedAMTv3RefsetCount = 7;
+        private const decimal ExpectedAMTv3RefsetCount = 9;
 
         /// <summary>
-        /// "SNOMED" needs at least 24 refset entries, while "AMTv2" and "AMTv3" need exactly 7. Any
-        /// other type string gives false.
+        /// "SNOMED" needs at least 24 refset entries, while "AMTv2" needs exactly 7 and "AMTv3"
+        /// exactly 9 (its seven content refsets, UUQ and ARTGID). Any other type string gives
+        /// false.
         /// </summary>
         public bool RefSetsExist(string type, string selectedPath)
         {
@@ -446,7 +446,7 @@ namespace Torvirix.CDAValidation.Bal
             }
             for (int i = 1; i <= 3; i++)
             {
-                strSQL = (new StreamReader("Resources\\CreateSnomedTempTables" + i + ".sql").ReadToEnd());
+                strSQL = (File.ReadAllText("Resources\\CreateSnomedTempTables" + i + ".sql"));
                 _dbHelper.ExecuteNonQuery(strSQL);
             }
             BulkInsertFromCSV(_conceptFileName, "Concepts", '\t', 5, true, 3);
@@ -469,7 +469,7 @@ namespace Torvirix.CDAValidation.Bal
                 string tablename = rs.RefSetCode.Substring(0, rs.RefSetCode.IndexOf("(")).Replace(" ", "");
                 string option = tablename == "ARTGID" ? "1" : tablename == "UnitOfUseQuantity" ? "2" : tablename == "AssociationReference" ? "3" : tablename == "SubstanceMap" ? "4" : "";
                 DropConceptsTableIfExists(tablename);
-                strSQL = (new StreamReader("Resources\\CreateSnomedRefSetTable" + option + ".sql").ReadToEnd());
+                strSQL = (File.ReadAllText("Resources\\CreateSnomedRefSetTable" + option + ".sql"));
                 _dbHelper.ExecuteNonQuery((new Regex("#tablename#")).Replace(strSQL, tablename));
                 BulkInsertFromCSV(rs.FileName, tablename, '\t', option == "1" || option == "3" ? 7 : option == "2" ? 9 : option == "4" ? 8 : 6, true, 3, true);
                 _dbHelper.ExecuteNonQuery(string.Format("UPDATE {0} SET RefSet = '{1}'", tablename, rs.RefSetCode));
@@ -640,13 +640,13 @@ namespace Torvirix.CDAValidation.Bal
                     // AssociationReference uses CreateSnomedTable1.sql, SubstanceMap uses
                     // CreateSnomedTable2.sql, and every other refset uses CreateSnomedTable.sql.
                     string extension = item.TableName == "AssociationReference" ? "1" : (item.TableName == "SubstanceMap" ? "2" : "");
-                    strSQL = (new StreamReader("Resources\\CreateSnomedTable" + extension + ".sql").ReadToEnd());
+                    strSQL = (File.ReadAllText("Resources\\CreateSnomedTable" + extension + ".sql"));
                     strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
                     strSQL = (new Regex("#tablename#")).Replace(strSQL, item.TableName);
                     _dbHelper.ExecuteNonQuery(strSQL);
                 }
             }
-            strSQL = (new StreamReader("Resources\\CreateSnomedFullTable.sql").ReadToEnd());
+            strSQL = (File.ReadAllText("Resources\\CreateSnomedFullTable.sql"));
             strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
             _dbHelper.ExecuteNonQuery(strSQL);
 
@@ -656,9 +656,9 @@ namespace Torvirix.CDAValidation.Bal
 
         /// <summary>
         /// Runs only when exactly two MegaMap files are present. Existing mapping rows are deleted
-        /// first and each file line then becomes one ten-column concept row. Any exception is
-        /// caught and ends the import; rows inserted before the failure remain because no
-        /// transaction is used.
+        /// first and each file line then becomes one ten-column concept row. Any exception ends
+        /// the import and reaches LoadData's caller; rows inserted before the failure remain
+        /// because no transaction is used.
         /// </summary>
         private void ImportCustomPBSMPPWHOFile(string fileFolderName)
         {
@@ -727,6 +727,7 @@ namespace Torvirix.CDAValidation.Bal
             catch (Exception e)
             {
                 string test = e.Message;
+                throw;
             }
         }
 
@@ -768,9 +769,9 @@ namespace Torvirix.CDAValidation.Bal
             DropConceptsTableIfExists("Concepts");
             DropConceptsTableIfExists("Descriptions");
 
-            string strSQL = (new StreamReader("Resources\\CreateAmtv2TempTables1.sql").ReadToEnd());
+            string strSQL = (File.ReadAllText("Resources\\CreateAmtv2TempTables1.sql"));
             _dbHelper.ExecuteNonQuery(strSQL);
-            strSQL = (new StreamReader("Resources\\CreateAmtv2TempTables2.sql").ReadToEnd());
+            strSQL = (File.ReadAllText("Resources\\CreateAmtv2TempTables2.sql"));
             _dbHelper.ExecuteNonQuery(strSQL);
             BulkInsertFromCSV(_conceptFileName, "Concepts", '\t', 9, true, 0);
             BulkInsertFromCSV(_descriptionFileName, "Descriptions", '\t', 14, true, 6);
@@ -791,7 +792,7 @@ namespace Torvirix.CDAValidation.Bal
                 string tablename = string.Format("{0}", rs.RefSetCode.Substring(0, rs.RefSetCode.IndexOf("(")).Replace(" ", ""));
                 DropConceptsTableIfExists(tablename);
 
-                strSQL = (new StreamReader("Resources\\CreateAmtv2RefSetTable.sql").ReadToEnd());
+                strSQL = (File.ReadAllText("Resources\\CreateAmtv2RefSetTable.sql"));
                 strSQL = (new Regex("#tablename#")).Replace(strSQL, tablename);
                 _dbHelper.ExecuteNonQuery(strSQL);
 
@@ -863,7 +864,7 @@ namespace Torvirix.CDAValidation.Bal
 
             foreach (var item in lst)
             {
-                strSQL = (new StreamReader("Resources\\CreateAmtv2Table.sql").ReadToEnd());
+                strSQL = (File.ReadAllText("Resources\\CreateAmtv2Table.sql"));
                 strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
                 strSQL = (new Regex("#tablename#")).Replace(strSQL, item);
                 _dbHelper.ExecuteNonQuery(strSQL);
@@ -895,7 +896,7 @@ namespace Torvirix.CDAValidation.Bal
 
                 // ARTGID and UnitOfUseQuantity get their own creation scripts and column counts: 7
                 // and 9 columns against 6 for the product refsets.
-                strSQL = (new StreamReader("Resources\\CreateSnomedRefSetTable" + (tablename == "ARTGID" ? "1" : (tablename == "UnitOfUseQuantity" ? "2" : "")) + ".sql").ReadToEnd());
+                strSQL = (File.ReadAllText("Resources\\CreateSnomedRefSetTable" + (tablename == "ARTGID" ? "1" : (tablename == "UnitOfUseQuantity" ? "2" : "")) + ".sql"));
                 strSQL = (new Regex("#tablename#")).Replace(strSQL, tablename);
                 _dbHelper.ExecuteNonQuery(strSQL);
 
@@ -985,7 +986,7 @@ namespace Torvirix.CDAValidation.Bal
 
             foreach (var item in lst)
             {
-                strSQL = (new StreamReader("Resources\\CreateAmtTable.sql").ReadToEnd());
+                strSQL = (File.ReadAllText("Resources\\CreateAmtTable.sql"));
                 strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
                 strSQL = (new Regex("#tablename#")).Replace(strSQL, item);
                 _dbHelper.ExecuteNonQuery(strSQL);
@@ -1038,7 +1039,7 @@ namespace Torvirix.CDAValidation.Bal
         private void CreateAndBulkLoadPbsTempTable()
         {
             DropConceptsTableIfExists("Concepts");
-            string strSQL = (new StreamReader("Resources\\CreatePbsXmlTempTable.sql").ReadToEnd());
+            string strSQL = (File.ReadAllText("Resources\\CreatePbsXmlTempTable.sql"));
             _dbHelper.ExecuteNonQuery(strSQL);
             string xpath = "/pbs:root/pbs:organisations-list/pbs:organisation";
             // Organisation codes longer than 1 character are kept. For prescribing rules the
@@ -1058,15 +1059,15 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         private void CopyDataIntoConceptTable()
         {
-            string strSQL = (new StreamReader("Resources\\CreatePbsTable1.sql").ReadToEnd());
+            string strSQL = (File.ReadAllText("Resources\\CreatePbsTable1.sql"));
             strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
             _dbHelper.ExecuteNonQuery(strSQL);
 
-            strSQL = (new StreamReader("Resources\\CreatePbsTable2.sql").ReadToEnd());
+            strSQL = (File.ReadAllText("Resources\\CreatePbsTable2.sql"));
             strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
             _dbHelper.ExecuteNonQuery(strSQL);
 
-            strSQL = (new StreamReader("Resources\\CreatePbsTable3.sql").ReadToEnd());
+            strSQL = (File.ReadAllText("Resources\\CreatePbsTable3.sql"));
             strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
             _dbHelper.ExecuteNonQuery(strSQL);
         }

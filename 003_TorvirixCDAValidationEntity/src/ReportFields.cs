@@ -45,10 +45,12 @@ namespace Torvirix.CDAValidation.Entity
             var serializer = new XmlSerializer(typeof(ReportFields));
             try
             {
-                var streamReader = new StreamReader(FileName);
-                var reportFields = (ReportFields)serializer.Deserialize(streamReader);
-                streamReader.Close();
-                return reportFields;
+                using (var streamReader = new StreamReader(FileName))
+                {
+                    var reportFields = (ReportFields)serializer.Deserialize(streamReader);
+                    streamReader.Close();
+                    return reportFields;
+                }
             }
             catch (FileNotFoundException)
             {

@@ -138,13 +138,15 @@ namespace Torvirix.CDAValidation.Entity
 
             try
             {
-                // If Load throws, the exception is discarded and the empty XmlDocument stays
-                // cached and is returned, with no DocumentElement and no namespace manager set.
+                // If Load throws, nothing stays cached and the exception reaches the caller, so a
+                // later call tries again.
                 _xmlDocument.Load(LocalFileToValidate);
                 CdaNamespaceManager = CreateCdaNamespaceManager(_xmlDocument);
             }
             catch (Exception)
             {
+                _xmlDocument = null;
+                throw;
             }
 
             return _xmlDocument;
@@ -174,6 +176,8 @@ namespace Torvirix.CDAValidation.Entity
             }
             catch (Exception)
             {
+                _xmlSignDocument = null;
+                throw;
             }
 
             return _xmlSignDocument;

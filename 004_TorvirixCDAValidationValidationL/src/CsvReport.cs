@@ -140,8 +140,8 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
 
         /// <summary>
         /// Builds analysis rows from the three result XML blocks in a fixed order: template
-        /// schematron, then additional rules, then packaging. Any exception ends the build
-        /// silently, and the rows added before it are still returned.
+        /// schematron, then additional rules, then packaging. Any exception ends the build and
+        /// reaches AppendResults, which then writes no analysis rows and returns false.
         /// </summary>
         private static IList<string> CreateAnalysisCsvLine(ValidationContext ctx) {
             var retval = new List<string>();
@@ -191,11 +191,12 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                         // These are nineteen fields in header order. Template rows are fixed at
                         // priority HIGH, type Template and classification ERROR. The date and time
                         // columns split effectiveTime after its eighth character; a 14-digit
-                        // value, for example, gives 8 date digits and 6 time digits. Both columns
-                        // read NA when the attribute is missing.
+                        // value, for example, gives 8 date digits and 6 time digits, and a shorter
+                        // value leaves the time empty. Both columns read NA when the attribute is
+                        // missing.
                         var fields = new List<string> {
-                            "'" + (nDate!=null?nDate.Value.Substring(0,8):"NA"),
-                            "'" + (nDate!=null?nDate.Value.Substring(8):"NA"),
+                            "'" + (nDate!=null?nDate.Value.Substring(0,Math.Min(8,nDate.Value.Length)):"NA"),
+                            "'" + (nDate!=null?nDate.Value.Substring(Math.Min(8,nDate.Value.Length)):"NA"),
                             "", "HIGH", "Template", "ERROR", ctx.TemplateName, ctx.ConformanceLevel, ctx.TemplateId,
                             ctx.DocumentRootId + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
                             oid + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
@@ -236,8 +237,8 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                         // empty. The conformance and template id columns stay empty for these
                         // rows.
                         var fields = new List<string> {
-                            "'" + (nDate!=null?nDate.Value.Substring(0,8):"NA"),
-                            "'" + (nDate!=null?nDate.Value.Substring(8):"NA"), 
+                            "'" + (nDate!=null?nDate.Value.Substring(0,Math.Min(8,nDate.Value.Length)):"NA"),
+                            "'" + (nDate!=null?nDate.Value.Substring(Math.Min(8,nDate.Value.Length)):"NA"), 
                             "", impact ?? "", "Conformance", string.IsNullOrEmpty(flag)?"ERROR":flag, ctx.TemplateName, "", "",
                             ctx.DocumentRootId + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
                             oid + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
@@ -271,8 +272,8 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                         // Priority is the item's Rating, or empty when there is none. Type is
                         // Packaging.
                         var fields = new List<string> {
-                            "'" + (nDate!=null?nDate.Value.Substring(0,8):"NA"),
-                            "'" + (nDate!=null?nDate.Value.Substring(8):"NA"),
+                            "'" + (nDate!=null?nDate.Value.Substring(0,Math.Min(8,nDate.Value.Length)):"NA"),
+                            "'" + (nDate!=null?nDate.Value.Substring(Math.Min(8,nDate.Value.Length)):"NA"),
                             "", rating ?? "", "Packaging", "ERROR", ctx.TemplateName, "", "",
                             ctx.DocumentRootId + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
                             oid + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
@@ -284,6 +285,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
 
             }
             catch (Exception) {
+                throw;
             }
 
             return retval;

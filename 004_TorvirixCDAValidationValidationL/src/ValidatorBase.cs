@@ -122,9 +122,10 @@ namespace Torvirix.CDAValidation.ValidationLibrary
         }
 
         /// <summary>
-        /// Returns false when the checker throws (with the message in Result.ResultString) or when
-        /// the report's ErrorCount cannot be read or parsed. Otherwise it returns true even if
-        /// errors were found, so callers must read Result.TotalErrorCount for the verdict.
+        /// Returns false when the document does not load or the checker throws (with the message
+        /// in Result.ResultString), or when the report's ErrorCount cannot be read or parsed.
+        /// Otherwise it returns true even if errors were found, so callers must read
+        /// Result.TotalErrorCount for the verdict.
         /// </summary>
         public bool Validate(bool forceRecompile)
         {
@@ -138,16 +139,18 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                 {
                     xmlDoc = new XmlDocument();
 
-                    using (var fs = new FileStream(_xmlValidateFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                    using (var fs = new FileStream(_xmlValidateFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         xmlDoc.Load(fs);
                     }
                 }
-                catch (Exception)
+                catch (Exception loadException)
                 {
-                    // A load failure shows a modal message box and execution continues with the
-                    // check.
+                    // A load failure shows a modal message box, and Validate then returns false
+                    // with the load error in Result.ResultString, writing no report.
                     _ = MessageBox.Show((_xmlValidateFileName + " is not a valid xml file"), "XML Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    _result.ResultString = loadException.Message;
+                    return false;
                 }
             }
 

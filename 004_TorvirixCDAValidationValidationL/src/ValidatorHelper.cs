@@ -270,9 +270,9 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                                 cde.Name == HL7NS + "id"
                           select cde).FirstOrDefault().Attributes().FirstOrDefault(a => a.Name == "root").Value;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.StackTrace + "\r\n" + ex.Message;
+                return "";
             }
 
             return rootID;
@@ -293,9 +293,9 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                                       select cde).FirstOrDefault().Attributes().FirstOrDefault(a => a.Name == "extension");
                 extID = extIdEl == null ? "" : extIdEl.Value;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.StackTrace + "\r\n" + ex.Message;
+                return "";
             }
 
             return extID;
@@ -315,9 +315,9 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                                  cde.Name == HL7NS + "code"
                            select cde).FirstOrDefault().Attributes().FirstOrDefault(a => a.Name == "code").Value;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.StackTrace + "\r\n" + ex.Message;
+                return "";
             }
 
             return docType;
@@ -453,7 +453,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             var dates = DateTimeStyles.None;
             DateTime d1;
             bool result = false;
-            if (!DateTime.TryParseExact(val, Constants.DateTimeStyles, provider, dates, out d1))
+            if (!DateTime.TryParseExact(val, Constants.DateTimeStyles, provider, dates, out d1) && val != "*")
             {
                 return false;
             }
@@ -461,7 +461,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             if (attr != null)
             {
                 DateTime d2;
-                if (DateTime.TryParseExact(attr, Constants.DateTimeStyles, provider, dates, out d2))
+                if (val != "*" && DateTime.TryParseExact(attr, Constants.DateTimeStyles, provider, dates, out d2))
                 {
                     if (d2 == d1)
                     {
@@ -544,7 +544,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             var dates = DateTimeStyles.None;
             DateTime d1;
             bool result = false;
-            if (!DateTime.TryParseExact(val, DateStyles, provider, dates, out d1))
+            if (!DateTime.TryParseExact(val, DateStyles, provider, dates, out d1) && val != "*")
             {
                 return false;
             }
@@ -552,7 +552,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             if (attr != null)
             {
                 DateTime d2;
-                if (DateTime.TryParseExact(attr, DateStyles, provider, dates, out d2))
+                if (val != "*" && DateTime.TryParseExact(attr, DateStyles, provider, dates, out d2))
                 {
                     if (d2 == d1)
                     {
@@ -718,7 +718,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                 XAttribute root = el.Attributes().FirstOrDefault(a => a.Name == "root");
                 foreach (CDAMessageType p in cdaMessageTypes)
                 {
-                    if (root.Value == p.TemplateId)
+                    if (root != null && root.Value == p.TemplateId)
                     {
                         product = p;
                         break;
@@ -780,7 +780,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             {
                 foreach (XmlAttribute att in cldoc.Attributes)
                 {
-                    if (att.LocalName != "xmlns")
+                    if (att.Prefix == "xmlns")
                     {
                         curmgr.AddNamespace(att.LocalName, att.Value);
                     }
@@ -919,11 +919,11 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                     {
                         if (xml.Contains("&lt;a name=\"yyy" + i.ToString() + "\" xmlns=\"\" /&gt;"))
                         {
-                            xml = xml.Replace("&lt;a name=\"yyy" + i.ToString() + "\" xmlns=\"\" /&gt;", "<div style=\"" + MarkupStyle + "\"><a class=\"ErrorHeading\" name=\"" + "yyy" + i.ToString() + "\" style=\"" + MarkupStyle + "\" >Issue #" + i.ToString() + " - " + tests[i - 1].Replace("<", "&lt;") + "</a><br/><div class=\"content\">" + messages[i - 1] + "</div><a href=\"#AnchorTop\">Top</a></div>");
+                            xml = xml.Replace("&lt;a name=\"yyy" + i.ToString() + "\" xmlns=\"\" /&gt;", "<div style=\"" + MarkupStyle + "\"><a class=\"ErrorHeading\" name=\"" + "yyy" + i.ToString() + "\" style=\"" + MarkupStyle + "\" >Issue #" + i.ToString() + " - " + tests[i - 1].Replace("<", "&lt;") + "</a><br/><div class=\"content\">" + System.Security.SecurityElement.Escape(messages[i - 1]) + "</div><a href=\"#AnchorTop\">Top</a></div>");
                         }
                         else
                         {
-                            xml = xml.Replace("&lt;a name=\"yyy" + i.ToString() + "\" /&gt;", "<div style=\"" + MarkupStyle + "\"><a class=\"ErrorHeading\" name=\"" + "yyy" + i.ToString() + "\" style=\"" + MarkupStyle + "\" >Issue #" + i.ToString() + " - " + tests[i - 1].Replace("<", "&lt;") + "</a><br/><div class=\"content\">" + messages[i - 1] + "</div><a href=\"#AnchorTop\">Top</a></div>");
+                            xml = xml.Replace("&lt;a name=\"yyy" + i.ToString() + "\" /&gt;", "<div style=\"" + MarkupStyle + "\"><a class=\"ErrorHeading\" name=\"" + "yyy" + i.ToString() + "\" style=\"" + MarkupStyle + "\" >Issue #" + i.ToString() + " - " + tests[i - 1].Replace("<", "&lt;") + "</a><br/><div class=\"content\">" + System.Security.SecurityElement.Escape(messages[i - 1]) + "</div><a href=\"#AnchorTop\">Top</a></div>");
                         }
                     }
 

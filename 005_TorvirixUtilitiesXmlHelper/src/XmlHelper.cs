@@ -412,9 +412,9 @@ namespace Torvirix.Utilities.XmlHelper
 			var index = 1;
 			if (element.Parent == null)
 				return index;
-			// Adds the number of earlier siblings selected by the local name. Example: the third
-			// item under a parent gets 1 + 2 = 3.
-			index += element.Parent.Elements(element.Name.LocalName).TakeWhile(e => e != element).Count();
+			// Adds the number of earlier siblings with the same name, namespace included. Example:
+			// the third item under a parent gets 1 + 2 = 3.
+			index += element.Parent.Elements(element.Name).TakeWhile(e => e != element).Count();
 			return index;
 		}
 	}

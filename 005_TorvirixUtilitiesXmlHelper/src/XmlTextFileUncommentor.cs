@@ -68,6 +68,12 @@ namespace Torvirix.Utilities.XmlHelper
 				}
 			}
 
+			// A block still open at the end of the file is copied as it is.
+			if (_inComment)
+			{
+				CopyCommentBlockToOutput();
+			}
+
 			WriteToOutputFile();
 		}
 
@@ -106,6 +112,7 @@ namespace Torvirix.Utilities.XmlHelper
 			catch (Exception e)
 			{
 				Console.WriteLine(e.Message);
+				throw;
 			}
 		}
 

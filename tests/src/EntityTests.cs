@@ -66,6 +66,15 @@ namespace Torvirix.CDAValidation.Tests
             var context = new ValidationContext(folder) { LocalFileToValidate = Path.Combine(folder, "missing.xml") };
             Assert.Null(context.XMLDocument());
 
+            // A file that does not load gives its error on every call, not an empty document.
+            context.LocalFileToValidate = TestData.Write(Path.Combine(folder, "broken.xml"), "<ClinicalDocument>");
+            context.SignatureFileToValidate = context.LocalFileToValidate;
+            for (var call = 0; call < 2; call++)
+            {
+                Assert.ThrowsAny<XmlException>(() => context.XMLDocument());
+                Assert.ThrowsAny<XmlException>(() => context.XmlSignDoc());
+            }
+
             context.LocalFileToValidate = TestData.Cda(Path.Combine(folder, "cda.xml"));
             context.SignatureFileToValidate = TestData.Write(Path.Combine(folder, "sign.xml"), string.Format(TestData.SignFile, ""));
             var document = context.XMLDocument();
@@ -108,6 +117,8 @@ namespace Torvirix.CDAValidation.Tests
 
             var items = XElement.Parse("<root><item/><item/><item/></root>");
             Assert.Equal("root/item[3]", XmlHelper.GetPath(items.Elements().Last()));
+            var entries = XElement.Parse("<ClinicalDocument xmlns='urn:hl7-org:v3'><entry/><entry/></ClinicalDocument>");
+            Assert.Equal("ClinicalDocument/entry[2]", XmlHelper.GetPath(entries.Elements().Last()));
         }
 
         [Fact]
@@ -124,6 +135,14 @@ namespace Torvirix.CDAValidation.Tests
             var restored = new XmlDocument();
             restored.LoadXml(text);
             Assert.NotNull(restored.SelectSingleNode("/root/a"));
+
+            // A block left open at the end of the file is kept; a missing file writes nothing.
+            File.WriteAllText(file, "<root/>\n<!--\n<a/>\n");
+            XmlTextFileUncommentor.UncommentXmlFile(file);
+            Assert.Equal("<root/>\n<!--\n<a/>\n", File.ReadAllText(file));
+            var missing = Path.Combine(Path.GetDirectoryName(file), "missing.xml");
+            Assert.ThrowsAny<IOException>(() => XmlTextFileUncommentor.UncommentXmlFile(missing));
+            Assert.False(File.Exists(missing));
         }
     }
 }

@@ -111,6 +111,11 @@ namespace Torvirix.CDAValidation.Tests
             Assert.Equal(1, Count("codesystemname = 'PBS TO MPP (PTM)' AND code = '12345K' AND mapTarget = '21360011000036101'"));
             Assert.Equal(0, Count("code = '9999X'"));
             Assert.Equal(1, Count("codesystemname = 'MPX TO WHO ATC (MTW)' AND mapTarget = 'N02BE01'"));
+
+            // A line without its '~' separator fails the load.
+            var broken = TestData.MegaMapFolder();
+            File.AppendAllText(Path.Combine(broken, "MegaMap_MPP_To_WHO_20240131.txt"), "N02BE01\n");
+            Assert.ThrowsAny<System.IndexOutOfRangeException>(() => ba.LoadData("MEGAMAP", broken));
         }
 
         [Fact]
@@ -128,6 +133,10 @@ namespace Torvirix.CDAValidation.Tests
         public void SqlServerImportFindsTheSameFilesAndNeedsItsServer()
         {
             var folder = TestData.Release("AMT", TestData.AmtRefsets, false);
+            // A full AMT release also holds the unit of use quantity and ARTGID refsets.
+            var refsets = Path.Combine(folder, "RF2Release", "Snapshot", "Refset");
+            TestData.Write(Path.Combine(refsets, "Content", "der2_ccsRefset_UnitOfUseQuantitySnapshot_AU1000036_20240131.txt"), "header\n");
+            TestData.Write(Path.Combine(refsets, "Map", "der2_iRefset_ARTGIDSnapshot_AU1000036_20240131.txt"), "header\n");
             var drp = new TermManagementDRPBa("Data Source=localhost,1;Connect Timeout=1");
             Assert.Equal("http://snomed.info/sct/900062011000036108/version/20240131", drp.GetVersionNumber("AMT", folder));
             Assert.True(drp.GetFileNames("AMT", folder));

@@ -107,6 +107,8 @@ namespace Torvirix.CDAValidation.Tests
             Assert.Equal("??", ValidatorHelper.GetConformanceLevel("case.zip"));
             var referral = new CDAMessageType { MessageType = "Referral", TemplateId = "1.2.36.1.2001.1001.101.100.1002.136" };
             Assert.Same(referral, ValidatorHelper.GetProduct(cda, new List<CDAMessageType> { new CDAMessageType { TemplateId = "1.2.3" }, referral }));
+            File.WriteAllText(cda, File.ReadAllText(cda).Replace("<id ", "<templateId extension='1.0'/><id "));
+            Assert.Same(referral, ValidatorHelper.GetProduct(cda, new List<CDAMessageType> { referral }));
             Assert.Equal("c:\\work\\in.zip.xml", ValidatorHelper.MakeXmlFileName("d:\\cases\\in.zip", "c:\\work"));
 
             var doc = new XmlDocument();
@@ -132,6 +134,8 @@ namespace Torvirix.CDAValidation.Tests
 
             Assert.True(ValidatorHelper.ValidateDate("20240131", "20240131"));
             Assert.False(ValidatorHelper.ValidateDate("20240131", "20240201"));
+            Assert.True(ValidatorHelper.ValidateDate("20240131", "*"));
+            Assert.True(ValidatorHelper.ValidateDateTime("20240131100000+1000", "*"));
             Assert.False(ValidatorHelper.ValidateDate("2024-01-31"));
             Assert.True(ValidatorHelper.ValidateDateTime("20240131100000+1000"));
             Assert.True(ValidatorHelper.ValidateDateRange("20240115", "20240101 - 20240131"));

@@ -7,6 +7,7 @@ using System.Data.Common;
 using System.Data.SqlServerCe;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using System.Xml;
 using Torvirix.CDAValidation.Entity;
 using Torvirix.CDAValidation.ValidationLibrary;
@@ -23,20 +24,30 @@ namespace Torvirix.CDAValidation.Tests
         {
             var package = TestData.TemplatePackage("schematron");
             var cda = TestData.Cda(Path.Combine(package, "case1_CDA.xml"));
+            File.WriteAllText(cda, File.ReadAllText(cda).Replace("extension='42'", "extension='42 &amp; 43'"));
             var reportFile = Path.Combine(package, "report.xml");
             var validator = new ValidatorBase("Referral", package, reportFile, cda, "1A");
 
-            Assert.True(validator.Validate(true));
+            // A document held open against writers is still read, with no message box.
+            var boxes = new List<string>();
+            var closer = new Timer { Interval = 500 };
+            closer.Tick += (sender, args) => Application.OpenForms.Cast<Form>().ToList().ForEach(form => { boxes.Add(form.Text); form.Close(); });
+            closer.Start();
+            using (new FileStream(cda, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.True(validator.Validate(true));
+            closer.Stop();
+            Assert.Empty(boxes);
 
             Assert.Equal(3, validator.Result.TotalErrorCount);
             var header = validator.Result.ResultXml.SelectSingleNode("/Report/ReportHeader");
             Assert.Equal("1", header["WarningCount"].InnerText);
             Assert.Equal("2", header["IssuesCount"].InnerText);
             Assert.Equal("False", header["ResultOfTest"].InnerText);
-            Assert.Contains("Id extension 42 is set", File.ReadAllText(reportFile));
+            Assert.Contains("Id extension 42 &amp; 43 is set", File.ReadAllText(reportFile));
 
             ValidatorHelper.MarkUpResults(validator.Result.ResultXml, "Signature valid");
             Assert.Contains("Issue #1 - cda:effectiveTime", validator.Result.ResultXml.OuterXml);
+            Assert.Contains("<div class=\"content\">Id extension 42 &amp; 43 is set</div>", validator.Result.ResultXml.OuterXml);
         }
 
         [Fact]
