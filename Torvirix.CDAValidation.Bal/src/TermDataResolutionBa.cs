@@ -41,12 +41,12 @@ namespace Torvirix.CDAValidation.Bal
         public DateTime GetRunDateTime(string documentRootId)
         {
             string sql = "select max(runDateTime) from TermDataResolution where RootId = '" + Escape(documentRootId) + "'";
-            object success = _dbHelper.ExecuteScalar(sql);
+            object runDateTime = _dbHelper.ExecuteScalar(sql);
             // MAX over no matching rows gives DBNull, whose ToString is empty, so an unknown root
             // id falls through to the current time.
-            if (success != null && success.ToString() != "")
+            if (runDateTime != null && runDateTime.ToString() != "")
             {
-                return (DateTime)success;
+                return (DateTime)runDateTime;
             }
             else
             {
@@ -58,10 +58,10 @@ namespace Torvirix.CDAValidation.Bal
         public void Update(TestCaseResult res)
         {
             // Overwrites all three columns of the row whose id matches. Each value goes through
-            // Convert.ToString and Escape, while Id is appended without quotes.
-            string sql = "update TermDataResolution set actual_result = '" + Escape(Convert.ToString(res.ActualResult)) + "', " +
-                                  "assessment_comments = '" + Escape(Convert.ToString(res.AssessmentComments)) + "', " +
-                                  "override_result = '" + Escape(Convert.ToString(res.OverrideResult)) + "' " + 
+            // Escape, while Id is appended without quotes.
+            string sql = "update TermDataResolution set actual_result = '" + Escape(res.ActualResult) + "', " +
+                                  "assessment_comments = '" + Escape(res.AssessmentComments) + "', " +
+                                  "override_result = '" + Escape(res.OverrideResult) + "' " + 
                              "where id = " + res.Id.ToString();
             _dbHelper.ExecuteNonQuery(sql);
         }

@@ -1229,11 +1229,11 @@ namespace Torvirix.CDAValidation.Bal
                         var codeSystemVersion = ds.Tables[0].Rows[i]["codesystemversion"].ToString();
                         var displayName = ds.Tables[0].Rows[i]["displayName"].ToString().Replace("'", "''");
                         var refset = ds.Tables[0].Rows[i]["referenceSet"].ToString();
-                        var caseSeensitive = ds.Tables[0].Rows[i]["caseSensitive"].ToString();
+                        var caseSensitive = ds.Tables[0].Rows[i]["caseSensitive"].ToString();
                         // The seven values are inserted by position, so the target table must have
                         // these columns in this order.
                         script = String.Format("INSERT INTO tbl_conceptqry SELECT '{0}','{1}','{2}','{3}','{4}','{5}','{6}'", code, codeSystem, codeSystemName, 
-                            codeSystemVersion, displayName, refset, caseSeensitive);
+                            codeSystemVersion, displayName, refset, caseSensitive);
                         _dbHelper3.ExecuteNonQuery(script);
                     }
                 }

@@ -36,16 +36,16 @@ namespace Torvirix.CDAValidation.Bal
             return value == null ? null : value.Replace("'", "''");
         }
 
-        public void Insert(TestDataResolution _testDataResolution)
+        public void Insert(TestDataResolution testDataResolution)
         {
             // XPath and Value call Replace directly, so they must not be null. A null from Escape
             // concatenates as an empty string, giving ''. The run time is written to the second,
             // so any fraction of a second is dropped.
             var sql = "insert into TestDataResolution (RootId, xpath, value, test_set, conf_level, message_type, ref, actual_result, runDateTime, override_result, assessment_comments) values ('" +
-                 Escape(_testDataResolution.RootId) + "','" + _testDataResolution.XPath.Replace("'", "''") + "','" + _testDataResolution.Value.Replace("'", "''") + "','" +
-                 Escape(_testDataResolution.TestSet) + "','" + Escape(_testDataResolution.ConfLevel) + "','" + Escape(_testDataResolution.MessageType) + "','" + Escape(_testDataResolution.RefTitle) + "','" +
-                Escape(_testDataResolution.ActualResult) + "','" +
-                _testDataResolution.RunDateTime.ToString("yyyy-MM-dd HH:mm:ss") + "','" + Escape(_testDataResolution.OverrideResult) + "','" + Escape(_testDataResolution.AssessmentComments) + "')";
+                 Escape(testDataResolution.RootId) + "','" + testDataResolution.XPath.Replace("'", "''") + "','" + testDataResolution.Value.Replace("'", "''") + "','" +
+                 Escape(testDataResolution.TestSet) + "','" + Escape(testDataResolution.ConfLevel) + "','" + Escape(testDataResolution.MessageType) + "','" + Escape(testDataResolution.RefTitle) + "','" +
+                Escape(testDataResolution.ActualResult) + "','" +
+                testDataResolution.RunDateTime.ToString("yyyy-MM-dd HH:mm:ss") + "','" + Escape(testDataResolution.OverrideResult) + "','" + Escape(testDataResolution.AssessmentComments) + "')";
 
             _dbHelper.ExecuteNonQuery(sql);
         }

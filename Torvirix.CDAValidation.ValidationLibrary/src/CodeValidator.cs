@@ -187,9 +187,9 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                     message = message + " Name:" + result.ValidationItem.Xpath;
                 }
 
-                // tcs starts at the enum's zero value. A status matched by none of the branches
-                // below keeps that value, with an empty failString.
-                TestCaseStatus? tcs = 0;
+                // A status matched by none of the branches below keeps NotRun, with an empty
+                // failString.
+                TestCaseStatus? tcs = TestCaseStatus.NotRun;
 
                 var failString = "";
 
@@ -216,9 +216,8 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                     tcs = TestCaseStatus.Fail;
                     // Without the 3B flag a Warning becomes Fail; with it, the next branch reports
                     // it as Warning. Both versions append the found/expected code system suffix.
-                    var bcsf = BuildCodeSystemFound(result);
-                    failString = result.ErrorMessage + bcsf;
-                } else if (result.Status == ValidationStatus.Warning & is3B) {
+                    failString = result.ErrorMessage + BuildCodeSystemFound(result);
+                } else if (result.Status == ValidationStatus.Warning && is3B) {
                     //only bleat for 3B
                     tcs = TestCaseStatus.Warning;
                     failString = result.ErrorMessage + BuildCodeSystemFound(result);

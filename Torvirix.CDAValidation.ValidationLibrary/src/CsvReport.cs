@@ -174,8 +174,8 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
 
                 // The document root id is converted for the second document id column. When the
                 // extension id is non-empty, it is appended to both ids after '^'.
-                Torvirix.VendorLibrary.PCEHR.XdsMetadataHelper.IdType? idUid;
-                var oid = Torvirix.VendorLibrary.PCEHR.XdsMetadataHelper.UuidToOid(ctx.DocumentRootId,out idUid);
+                XdsMetadataHelper.IdType? idUid;
+                var oid = XdsMetadataHelper.UuidToOid(ctx.DocumentRootId,out idUid);
 
 
                 // Report - template schematron errors
@@ -184,7 +184,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                     // one line. Tabs and line breaks become spaces, and a single pass turns each
                     // double space into one.
                     var xml = XElement.Load(ctx.SchematronValidationResult.ResultXml.CreateNavigator().ReadSubtree());
-                    var issues = xml.Descendants("issue").Select(cd => cd).ToList();
+                    var issues = xml.Descendants("issue").ToList();
                     foreach (var issue in issues) {
                         var message = issue.Descendants("message").Select(cd => cd.Value).FirstOrDefault();
                         var comment = message.Replace(Environment.NewLine," ").Replace("\t"," ").Replace("\r"," ").Replace("\n"," ").Replace("  ", " ").Trim();
@@ -209,11 +209,11 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                 // report - schematron information quality rules
                 if (ctx.AdditonalRulesValidationResult.ResultXml != null) {
                     var xml = XElement.Load(ctx.AdditonalRulesValidationResult.ResultXml.CreateNavigator().ReadSubtree());
-                    var issues = xml.Descendants("issue").Select(cd => cd).ToList();
+                    var issues = xml.Descendants("issue").ToList();
                     // The service name is taken from the first ServiceName element anywhere in the
                     // result, or is empty when there is none.
-                    var serviceName = xml.Descendants("ServiceName").Select(cd => cd).ToList();
-                    var SN = serviceName.Count > 0 ? serviceName[0].Value : "";
+                    var serviceName = xml.Descendants("ServiceName").ToList();
+                    var firstServiceName = serviceName.Count > 0 ? serviceName[0].Value : "";
 
                     foreach (var issue in issues) {
                         var message = issue.Descendants("message").Select(cd => cd.Value).FirstOrDefault();
@@ -247,7 +247,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                         // A row is dropped only when the service name starts with 'Information
                         // Quality Rules' and the comment also starts with the incomplete
                         // ClinicalDocument message. Every other issue is kept.
-                        if (!SN.StartsWith("Information Quality Rules") || (!comment.StartsWith("(Line:2 Pos:2) The element 'ClinicalDocument' in namespace 'urn:hl7-org:v3' has incomplete content")))
+                        if (!firstServiceName.StartsWith("Information Quality Rules") || (!comment.StartsWith("(Line:2 Pos:2) The element 'ClinicalDocument' in namespace 'urn:hl7-org:v3' has incomplete content")))
                             retval.Add(line);
                     }
                 }
@@ -255,7 +255,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                 // Report - xml packager errors
                 if (ctx.PackageValidationResult.ResultXml != null) {
                     var xml = XElement.Load(ctx.PackageValidationResult.ResultXml.CreateNavigator().ReadSubtree());
-                    var testDataItems = xml.Descendants("TestDataItem").Select(cd => cd).ToList();
+                    var testDataItems = xml.Descendants("TestDataItem").ToList();
                     foreach (var issue in testDataItems) {
                         var reference = issue.Descendants("Reference").Select(cd => cd.Value).FirstOrDefault();
                         var description = issue.Descendants("Description").Select(cd => cd.Value).FirstOrDefault();

@@ -93,7 +93,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             // Result is built, so a write error throws and nothing is returned.
             resultXmlDoc.Save(resultFileName);
 
-            var result = new Torvirix.CDAValidation.Entity.Result
+            var result = new Result
             {
                 TestCases = testCaseResult,
                 ResultXml = resultXmlDoc,
@@ -113,8 +113,8 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             valItems.Add(GetHCFValidationItem(HealthCareFacilityXPath1));
             valItems.Add(GetHCFValidationItem(HealthCareFacilityXPath2));
 
-            valItems.Add(GetANSZCoValidationItem(AnzscoXPath1));
-            valItems.Add(GetANSZCoValidationItem(AnzscoXPath2));
+            valItems.Add(GetANZSCOValidationItem(AnzscoXPath1));
+            valItems.Add(GetANZSCOValidationItem(AnzscoXPath2));
 
             valItems.Add(GetSNOMEDValidationItem(SNOMEDXPath1));
             valItems.Add(GetSNOMEDValidationItem(SNOMEDXPath2));
@@ -201,7 +201,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                 Xpath = xpathToSearch,
             };
         }
-        private ValidationItem GetANSZCoValidationItem(string xpathToSearch)
+        private ValidationItem GetANZSCOValidationItem(string xpathToSearch)
         {
             return new ValidationItem
             {

@@ -102,9 +102,9 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                     summary.Subject = x509Certificate.Subject;
                     summary.Certificate = x509Certificate;
 
-                    var subjectAnExtensions = GetExt(x509Certificate, SAN_OID);
-                    if (subjectAnExtensions != null)
-                        foreach (var ext in subjectAnExtensions)
+                    var subjectAltNameExtensions = GetExt(x509Certificate, SAN_OID);
+                    if (subjectAltNameExtensions != null)
+                        foreach (var ext in subjectAltNameExtensions)
                         {
                             // Format(false) renders the extension on one line, and a newline is
                             // appended. Each matching extension replaces the previous value.
@@ -197,19 +197,19 @@ namespace Torvirix.CDAValidation.ValidationLibrary
         /// </summary>
         public static IList<string> GetOtherSignFilesList(ValidationContext ctx)
         {
-            var ZipFileToExtract = ctx.InputZipFileName;
-            if (ZipFileToExtract != "")
+            var zipFileToExtract = ctx.InputZipFileName;
+            if (zipFileToExtract != "")
             {
-                IEnumerable<ZipEntry> otherSiginFiles;
+                IEnumerable<ZipEntry> otherSignFiles;
 
-                using (var zip = ZipFile.Read(ZipFileToExtract))
+                using (var zip = ZipFile.Read(zipFileToExtract))
                 {
-                    otherSiginFiles = from ZipEntry ze in zip.Entries
+                    otherSignFiles = from ZipEntry ze in zip.Entries
                                       where IsSignFileEntry(ctx.WorkingDirectory + "\\" + Path.GetFileName(ze.FileName))
                                       select ze;
                 }
 
-                var list = (from ZipEntry ze in otherSiginFiles select ze.FileName).ToList();
+                var list = (from ZipEntry ze in otherSignFiles select ze.FileName).ToList();
 
                 return list;
             }

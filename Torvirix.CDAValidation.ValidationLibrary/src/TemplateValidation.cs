@@ -13,12 +13,12 @@ namespace Torvirix.CDAValidation.ValidationLibrary
     {
 
         private readonly Result _result;
-        private readonly string _tempateLocatin;
+        private readonly string _templateLocation;
 
-        public TemplateValidation(string tempateLocatin)
+        public TemplateValidation(string templateLocation)
         {
             _result = new Result();
-            _tempateLocatin = tempateLocatin;
+            _templateLocation = templateLocation;
         }
 
         public Result Result => _result;
@@ -29,13 +29,13 @@ namespace Torvirix.CDAValidation.ValidationLibrary
         /// </summary>
         public bool Validate(string conformanceLevel)
         {
-            if (!ValidateDirectoryStructure(_tempateLocatin))
+            if (!ValidateDirectoryStructure(_templateLocation))
             {
                 _result.ResultString = "Error: Directory structure is invalid. You must select the root folder of a TEMPLATE PACKAGE (not the folder called TEMPLATE).";
                 return false;
             }
 
-            if (!CcdExists(_tempateLocatin, conformanceLevel))
+            if (!CcdExists(_templateLocation, conformanceLevel))
             {
                 _result.ResultString = "Error: Template directory does not support the selected conformance level.";
                 return false;

@@ -2,7 +2,7 @@
  * Turns a sequence of terminology test results into an XML report document to be displayed through
  * an XSLT stylesheet. CreateReport builds a Report root holding a Heading and a Results list. It
  * adds a TermDataItem for each test case with its coded value, then hands off by status to one of
- * four helpers. Each helper calls AddXmlIssue for the status text and message, then AddNotRunImage
+ * four helpers. Each helper calls AddXmlIssue for the status text and message, then AddStatusImage
  * for a status icon. The document is returned unsaved, and callers such as
  * OtherTerminologyValidator save it.
  */
@@ -108,25 +108,25 @@ namespace Torvirix.CDAValidation.ValidationLibrary
         private static void NotRunIssue(XmlDocument resultsXmlDoc, XmlElement termXml, string msg, string cntx)
         {
             AddXmlIssue(resultsXmlDoc, "Not Run", termXml, msg, cntx);
-            AddNotRunImage(resultsXmlDoc, termXml, "NA.png");
+            AddStatusImage(resultsXmlDoc, termXml, "NA.png");
         }
 
         private static void FailIssue(XmlDocument resultsXmlDoc, XmlElement termXml, string msg, string cntx)
         {
             AddXmlIssue(resultsXmlDoc, "Fail", termXml, msg, cntx);
-            AddNotRunImage(resultsXmlDoc, termXml, "No.png");
+            AddStatusImage(resultsXmlDoc, termXml, "No.png");
         }
 
         private static void WarningIssue(XmlDocument resultsXmlDoc, XmlElement termXml, string msg, string cntx)
         {
             AddXmlIssue(resultsXmlDoc, "Warning", termXml, msg, cntx);
-            AddNotRunImage(resultsXmlDoc, termXml, "Warning.png");
+            AddStatusImage(resultsXmlDoc, termXml, "Warning.png");
         }
 
         private static void PassIssue(XmlDocument resultsXmlDoc, XmlElement termXml, string msg, string cntx)
         {
             AddXmlIssue(resultsXmlDoc, "Pass", termXml, msg, cntx);
-            AddNotRunImage(resultsXmlDoc, termXml, "Accept.png");
+            AddStatusImage(resultsXmlDoc, termXml, "Accept.png");
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
         /// Wraps an IMG element, whose src is the given file name, in an image element placed after
         /// the issue.
         /// </summary>
-        private static void AddNotRunImage(XmlDocument resultsXmlDoc, XmlElement resultXml, string imgSrc)
+        private static void AddStatusImage(XmlDocument resultsXmlDoc, XmlElement resultXml, string imgSrc)
         {
             var imageNode = resultsXmlDoc.CreateElement("image");
             var img = resultsXmlDoc.CreateElement("IMG");

@@ -57,8 +57,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
                     var result = streamReader.ReadToEnd();
                     res = JsonConvert.DeserializeObject<SchematronCheckResult>(result);
                 }
-            } catch (Exception ex) {
-                var message = ex.Message;
+            } catch (Exception) {
             }
 
             return res;

@@ -773,7 +773,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
         public static XmlNamespaceManager ParseCdaDocNamespaces(XmlDocument xmlDoc)
         {
             XmlNamespaceManager curmgr = new XmlNamespaceManager(xmlDoc.NameTable);
-            curmgr.AddNamespace("", "http://ns.electronichealth.net.au/Ci/Cda/Extensions/3.0");
+            curmgr.AddNamespace("", ExtNs);
 
             var cldoc = xmlDoc.GetElementsByTagName("ClinicalDocument", Hl7Ns)[0] as XmlElement;
             if (cldoc != null)
@@ -802,7 +802,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
             {
                 if (node is XmlElement)
                 {
-                    foreach (XmlAttribute att in ((XmlElement)node).Attributes)
+                    foreach (XmlAttribute att in node.Attributes)
                     {
                         if (att.Name.StartsWith("xmlns") && att.LocalName != "xmlns")
                         {
@@ -1041,11 +1041,9 @@ namespace Torvirix.CDAValidation.ValidationLibrary
         /// </param>
         public static bool IsContractedServiceProviderOrganizationCertificate(X509Certificate2 cert)
         {
-            string subjectName = cert.SubjectName.Name;
             // O=MEDICARE AUSTRALIA - ECLIPSE TEST,DC=ELECTRONICHEALTH,DC=NET,DC=AU
             string organizationPattern = "O=(?<organization>[^,]*),\\s*DC=ELECTRONICHEALTH,\\s*DC=NET,\\s*DC=AU";
-            bool matched = Regex.Match(cert.SubjectName.Name, organizationPattern).Success;
-            return matched;
+            return Regex.Match(cert.SubjectName.Name, organizationPattern).Success;
         }
 
         /// <summary>
@@ -1055,13 +1053,10 @@ namespace Torvirix.CDAValidation.ValidationLibrary
         /// <returns></returns>
         public static bool IsHealthcareServiceProviderOrganizationCertificate(X509Certificate2 cert)
         {
-            string subjectName = cert.SubjectName.Name;
-
             // Example: CN=general.8003627000000295.id.electronichealth.net.au, OU=TORVIRIX, O=AUEHR, L=NSW, S=Australia, C=AU
             string organizationPattern = @"general\.(?<HPIO>800362\d{10,})\.id\.electronichealth\.net\.au"; // HPIO = 800362{15}
 
-            bool matched = Regex.Match(cert.SubjectName.Name, organizationPattern).Success;
-            return matched;
+            return Regex.Match(cert.SubjectName.Name, organizationPattern).Success;
         }
 
         /// <summary>
