@@ -35,8 +35,7 @@ namespace Torvirix.CDAValidation.Bal
 
         /// <summary>
         /// RefSetsExist accepts an AMTv2 folder only when GetAmtv2RefSetList finds exactly this
-        /// many files. It is typed decimal so the comparison matches the decimal cast of the list
-        /// count.
+        /// many files.
         /// </summary>
         private const decimal ExpectedAMTv2RefsetCount = 7;
 
@@ -267,13 +266,13 @@ namespace Torvirix.CDAValidation.Bal
         {
             if ("SNOMED".Equals(type))
             {
-                return (decimal)(GetSnomedRefSetList(selectedPath)).Count >= 22;
+                return GetSnomedRefSetList(selectedPath).Count >= 22;
             }
-            else if ("AMTv2".Equals(type) && (decimal)(GetAmtv2RefSetList(selectedPath)).Count == TermManagementBa.ExpectedAMTv2RefsetCount)
+            else if ("AMTv2".Equals(type) && GetAmtv2RefSetList(selectedPath).Count == ExpectedAMTv2RefsetCount)
             {
                 return true;
             }
-            else if ("AMTv3".Equals(type) && (decimal)(GetAmtv3RefSetList(selectedPath)).Count == TermManagementBa.ExpectedAMTv3RefsetCount)
+            else if ("AMTv3".Equals(type) && GetAmtv3RefSetList(selectedPath).Count == ExpectedAMTv3RefsetCount)
             {
                 return true;
             }
@@ -495,7 +494,7 @@ namespace Torvirix.CDAValidation.Bal
                 // The table name is the label before "(" with spaces removed; for example,
                 // "Adverse Reaction Agent (ARA)" becomes "AdverseReactionAgent". A label without
                 // "(" makes Substring throw.
-                var tname = string.Format("{0}", refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", ""));
+                var tname = refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", "");
                 // Selects the script variant for the table layout: suffix 1 to 4 for the four
                 // special names, and no suffix (the base script) for all others.
                 var option = tname == "ARTGID" ? "1" : tname == "UnitOfUseQuantity" ? "2" : tname == "AssociationReference" ? "3" : tname == "SubstanceMap" ? "4" : "";
@@ -752,9 +751,8 @@ namespace Torvirix.CDAValidation.Bal
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var error = ex.Message;
                 throw;
             }
         }
@@ -815,7 +813,7 @@ namespace Torvirix.CDAValidation.Bal
 
             foreach (var refset in refsetList)
             {
-                var tname = string.Format("{0}", refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", ""));
+                var tname = refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", "");
                 DropConceptsTableIfExists(tname);
                 var script = File.ReadAllText("Resources\\CreateAmtv2RefSetTable.sql");
                 var re = new Regex("#tablename#");
@@ -924,7 +922,7 @@ namespace Torvirix.CDAValidation.Bal
 
             foreach (var refset in refsetList)
             {
-                var tname = string.Format("{0}", refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", ""));
+                var tname = refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", "");
                 DropConceptsTableIfExists(tname);
                 var script = File.ReadAllText("Resources\\CreateSnomedRefSetTable.sql");
                 var re = new Regex("#tablename#");
@@ -1044,8 +1042,7 @@ namespace Torvirix.CDAValidation.Bal
             string script = File.ReadAllText("Resources\\CreatePbsXmlTempTable.sql");
             _dbHelper.ExecuteNonQuery(script);
 
-            var xpath = "";
-            xpath = "/pbs3:root/pbs3:organisations-list/pbs3:organisation";
+            var xpath = "/pbs3:root/pbs3:organisations-list/pbs3:organisation";
             BulkInsertFromXML(_conceptFileName, "Concepts", xpath, "pbs3:code", "pbs3:title", "pbs3:title", 1);
             xpath = "//pbs3:prescribing-rule";
             BulkInsertFromXML(_conceptFileName, "Concepts", xpath, "pbs3:code", "pbs3:preferred-term", "pbs3:effective", 4);
@@ -1105,18 +1102,17 @@ namespace Torvirix.CDAValidation.Bal
 
                     while ((strline = sr.ReadLine()) != null)
                     {
-                        var temp = strline.Split(splitter);
+                        var values = strline.Split(splitter);
                         SqlCeUpdatableRecord rec1 = rs.CreateRecord();
 
                         for (int i = 0; i < columns; i++)
                         {
-                            string st = temp[i];
-                            rec1.SetString(i, st);
+                            rec1.SetString(i, values[i]);
                         }
 
                         if (activeField > 0)
                         {
-                            if (temp[activeField - 1] == "1")
+                            if (values[activeField - 1] == "1")
                             {
                                 rs.Insert(rec1);
                             }
@@ -1142,12 +1138,12 @@ namespace Torvirix.CDAValidation.Bal
         public void BulkInsertFromXML(string file_path, string table_name, string xpath, string nodeName, string titleName, string effectiveName, int minLength)
         {
 
-            var doc1 = new XmlDocument();
+            var doc = new XmlDocument();
             // Setting XmlResolver to null stops the loader from fetching external DTDs or entities
             // referenced by the file.
-            doc1.XmlResolver = null;
-            doc1.Load(@file_path);
-            XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc1.NameTable);
+            doc.XmlResolver = null;
+            doc.Load(@file_path);
+            XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
             nsmgr.AddNamespace("pbs", "http://schema.pbs.gov.au");
             // The pbs3 prefix, with its trailing slash, is the one the XPath expressions used here
             // rely on.
@@ -1163,7 +1159,7 @@ namespace Torvirix.CDAValidation.Bal
                 cmd.CommandType = CommandType.TableDirect;
                 SqlCeResultSet rs = cmd.ExecuteResultSet(ResultSetOptions.Updatable);
 
-                var nodes = doc1.SelectNodes(xpath, nsmgr);
+                var nodes = doc.SelectNodes(xpath, nsmgr);
                 SqlCeUpdatableRecord rec1;
                 foreach (XmlNode node in nodes)
                 {
@@ -1216,9 +1212,9 @@ namespace Torvirix.CDAValidation.Bal
             try
             {
 
-                DbHelper _dbHelper2 = new SqlCeHelper("Persist Security Info = False; Data Source = d:/TerminologyDB-2.5.sdf;Max Database Size = 3072; Temp File Max Size = 3072;");
-                DbHelper _dbHelper3 = new SqlCeHelper("Persist Security Info = False; Data Source = d:/TerminologyDB-2.6.sdf;Max Database Size = 3072; Temp File Max Size = 3072;");
-                var ds = _dbHelper2.Fill("SELECT * FROM tbl_conceptqry where codesystemversion = 'http://snomed.info/sct/900062011000036108/version/20151130'");
+                DbHelper sourceDbHelper = new SqlCeHelper("Persist Security Info = False; Data Source = d:/TerminologyDB-2.5.sdf;Max Database Size = 3072; Temp File Max Size = 3072;");
+                DbHelper targetDbHelper = new SqlCeHelper("Persist Security Info = False; Data Source = d:/TerminologyDB-2.6.sdf;Max Database Size = 3072; Temp File Max Size = 3072;");
+                var ds = sourceDbHelper.Fill("SELECT * FROM tbl_conceptqry where codesystemversion = 'http://snomed.info/sct/900062011000036108/version/20151130'");
                 if ((ds.Tables.Count > 0) && ds.Tables[0].Rows.Count > 0)
                 {
                     for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
@@ -1234,7 +1230,7 @@ namespace Torvirix.CDAValidation.Bal
                         // these columns in this order.
                         script = String.Format("INSERT INTO tbl_conceptqry SELECT '{0}','{1}','{2}','{3}','{4}','{5}','{6}'", code, codeSystem, codeSystemName, 
                             codeSystemVersion, displayName, refset, caseSensitive);
-                        _dbHelper3.ExecuteNonQuery(script);
+                        targetDbHelper.ExecuteNonQuery(script);
                     }
                 }
             }
@@ -1264,17 +1260,17 @@ namespace Torvirix.CDAValidation.Bal
         public void BulkSaveFromXML(string file_path, string table_name, string xpath, string nodeName, string titleName, string effectiveName, int minLength, string outfilename)
         {
 
-            var doc1 = new XmlDocument();
-            doc1.XmlResolver = null;
-            doc1.Load(@file_path);
-            XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc1.NameTable);
+            var doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.Load(@file_path);
+            XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
             nsmgr.AddNamespace("pbs", "http://schema.pbs.gov.au");
             nsmgr.AddNamespace("pbs3", "http://schema.pbs.gov.au/");
             nsmgr.AddNamespace("dbk", "http://docbook.org/ns/docbook");
             var codeSystem = new CodeSystem();
             codeSystem.Concept = new List<CodeSystem.ConceptDefinitionComponent>();
 
-            var nodes = doc1.SelectNodes(xpath, nsmgr);
+            var nodes = doc.SelectNodes(xpath, nsmgr);
             foreach (XmlNode node in nodes)
             {
                 string code = node.SelectSingleNode(nodeName, nsmgr).InnerText;
@@ -1285,13 +1281,13 @@ namespace Torvirix.CDAValidation.Bal
                     // The preferred term is used as both the display and the definition.
                     var conceptDef = new CodeSystem.ConceptDefinitionComponent {Code = code, Display = title, Definition = title};
                     codeSystem.Concept.Add(conceptDef);
-                    System.IO.File.AppendAllText(Path.Combine(Path.GetTempPath(), "pbs-items1.txt"), code + System.Environment.NewLine);
+                    File.AppendAllText(Path.Combine(Path.GetTempPath(), "pbs-items1.txt"), code + Environment.NewLine);
                 }
                 else
                 {
                     // This branch also receives codes whose effective element is missing, not just
                     // short codes.
-                    System.IO.File.AppendAllText(Path.Combine(Path.GetTempPath(), "pbs-items-small.txt"), code + System.Environment.NewLine);
+                    File.AppendAllText(Path.Combine(Path.GetTempPath(), "pbs-items-small.txt"), code + Environment.NewLine);
                 }
             }
 
@@ -1357,18 +1353,17 @@ namespace Torvirix.CDAValidation.Bal
 
 
             // Overwrites any existing file of the same name.
-            System.IO.File.WriteAllText(outfilename, BundleToString(codeSystem));
+            File.WriteAllText(outfilename, CodeSystemToString(codeSystem));
         }
 
         /// <summary>
         /// Serializes the whole resource (SummaryType.False, so no summary filtering) to a JSON
         /// string with the default serializer settings.
         /// </summary>
-        private static string BundleToString(CodeSystem bundle)
+        private static string CodeSystemToString(CodeSystem codeSystem)
         {
             var serializer = new FhirJsonSerializer(SerializerSettings.CreateDefault());
-            var str = serializer.SerializeToString(bundle, Hl7.Fhir.Rest.SummaryType.False, null);
-            return str;
+            return serializer.SerializeToString(codeSystem, Hl7.Fhir.Rest.SummaryType.False, null);
         }
     }
 }

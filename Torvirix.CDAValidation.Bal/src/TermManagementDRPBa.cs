@@ -67,10 +67,10 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         public void LoadSingleFile(string folder)
         {
-            DirectoryInfo localFile = new DirectoryInfo(folder);
-            GetSnomedFiles(localFile);
+            DirectoryInfo dir = new DirectoryInfo(folder);
+            GetSnomedFiles(dir);
             DropConceptsTableIfExists("Relationships");
-            string strSQL = (File.ReadAllText("Resources\\CreateSnomedTempTables4.sql"));
+            string strSQL = File.ReadAllText("Resources\\CreateSnomedTempTables4.sql");
             _dbHelper.ExecuteNonQuery(strSQL);
             // The relationship file is read as 10 tab-separated columns with its header line
             // skipped. A row is inserted only when its third column is "1".
@@ -84,10 +84,10 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         public static string[] GetDataSets(string connectionstring)
         {
-            SqlHelper _sqlHelper = new SqlHelper(connectionstring);
+            SqlHelper sqlHelper = new SqlHelper(connectionstring);
             List<string> list = new List<string>();
 
-            var ds = _sqlHelper.Fill("SELECT codesystemname, codesystemversion FROM tbl_codeSystems ORDER BY codesystemname, codesystemversion");
+            var ds = sqlHelper.Fill("SELECT codesystemname, codesystemversion FROM tbl_codeSystems ORDER BY codesystemname, codesystemversion");
 
             if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
             {
@@ -107,10 +107,9 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         public string GetLatestSnomedVersion()
         {
-            SqlHelper _sqlHelper = new SqlHelper(_terminologyConnectionString);
-            List<string> list = new List<string>();
+            SqlHelper sqlHelper = new SqlHelper(_terminologyConnectionString);
 
-            var ds = _sqlHelper.Fill("SELECT codesystemversion FROM tbl_codeSystems WHERE codesystemname = 'SNOMED CT-AU' ORDER BY codesystemversion DESC");
+            var ds = sqlHelper.Fill("SELECT codesystemversion FROM tbl_codeSystems WHERE codesystemname = 'SNOMED CT-AU' ORDER BY codesystemversion DESC");
 
             if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
             {
@@ -131,10 +130,9 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         public bool CheckVersionExists(string codesystemname)
         {
-            SqlHelper _sqlHelper = new SqlHelper(_terminologyConnectionString);
-            List<string> list = new List<string>();
+            SqlHelper sqlHelper = new SqlHelper(_terminologyConnectionString);
 
-            var ds = _sqlHelper.Fill("SELECT COUNT(*) as total FROM tbl_codeSystems WHERE codesystemname= '" + EscapeSqlLiteral(codesystemname) +
+            var ds = sqlHelper.Fill("SELECT COUNT(*) as total FROM tbl_codeSystems WHERE codesystemname= '" + EscapeSqlLiteral(codesystemname) +
                 "' AND codesystemversion = '" + EscapeSqlLiteral(_currentVersion) + "'");
             bool ret = false;
             // The count comes back as an object and is compared as text. Any count other than "0"
@@ -151,12 +149,12 @@ namespace Torvirix.CDAValidation.Bal
         /// Inserts one registry row for the version held in _currentVersion. No duplicate check is
         /// made here; CheckVersionExists is the separate test for that.
         /// </summary>
-        public void AddNewVersion(string CodeSystemName, string codeSystem)
+        public void AddNewVersion(string codeSystemName, string codeSystem)
         {
             string strSQL = string.Format(@"INSERT INTO tbl_codeSystems (CodeSystemName, CodeSystemVersion, CodeSystem) SELECT '{0}', '{1}', '{2}'",
-                EscapeSqlLiteral(CodeSystemName), EscapeSqlLiteral(_currentVersion), EscapeSqlLiteral(codeSystem));
-            SqlHelper _sqlHelper = new SqlHelper(_terminologyConnectionString);
-            _sqlHelper.ExecuteNonQuery(strSQL);
+                EscapeSqlLiteral(codeSystemName), EscapeSqlLiteral(_currentVersion), EscapeSqlLiteral(codeSystem));
+            SqlHelper sqlHelper = new SqlHelper(_terminologyConnectionString);
+            sqlHelper.ExecuteNonQuery(strSQL);
         }
 
         /// <summary>
@@ -189,15 +187,15 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         public static void RemoveAllCodeSystemDatasets(string connection, string codesystemname)
         {
-            SqlHelper DbHelper = new SqlHelper(connection);
+            SqlHelper dbHelper = new SqlHelper(connection);
 
             string strSql = string.Format("DELETE FROM tbl_conceptqry WHERE codesystemname = '{0}'",
                 EscapeSqlLiteral(codesystemname));
-            DbHelper.ExecuteNonQuery(strSql);
+            dbHelper.ExecuteNonQuery(strSql);
 
             strSql = string.Format("DELETE FROM tbl_codeSystems WHERE codesystemname = '{0}'",
                 EscapeSqlLiteral(codesystemname));
-            DbHelper.ExecuteNonQuery(strSql);
+            dbHelper.ExecuteNonQuery(strSql);
         }
 
         /// <summary>
@@ -206,23 +204,23 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         public static void RemoveDataset(string connection, string codesystemname, string codesystemversion)
         {
-            DbHelper DbHelper = new SqlHelper(connection);
+            DbHelper dbHelper = new SqlHelper(connection);
 
             string strSql = string.Format("DELETE FROM tbl_conceptqry WHERE codesystemname = '{0}' AND codesystemversion = '{1}'",
                 EscapeSqlLiteral(codesystemname), EscapeSqlLiteral(codesystemversion));
-            DbHelper.ExecuteNonQuery(strSql);
+            dbHelper.ExecuteNonQuery(strSql);
 
             // For SNOMED, the AMT rows that the SNOMED load stamped with the same version go too;
             // other loaded SNOMED versions keep theirs.
             if (codesystemname == "SNOMED CT-AU")
             {
                 strSql = "DELETE FROM tbl_conceptqry WHERE codesystemname = 'Australian Medicines Terminology (AMT)' AND codeSystemVersion = @version";
-                DbHelper.ExecuteNonQuery(strSql, new List<System.Data.Common.DbParameter> { new SqlParameter("@version", codesystemversion) });
+                dbHelper.ExecuteNonQuery(strSql, new List<System.Data.Common.DbParameter> { new SqlParameter("@version", codesystemversion) });
             }
 
             strSql = string.Format("DELETE FROM tbl_codeSystems WHERE codesystemname = '{0}' AND codesystemversion = '{1}'",
                 EscapeSqlLiteral(codesystemname), EscapeSqlLiteral(codesystemversion));
-            DbHelper.ExecuteNonQuery(strSql);
+            dbHelper.ExecuteNonQuery(strSql);
         }
 
         /// <summary>
@@ -324,23 +322,23 @@ namespace Torvirix.CDAValidation.Bal
             {
                 return false;
             }
-            DirectoryInfo localFile = new DirectoryInfo(folder);
+            DirectoryInfo dir = new DirectoryInfo(folder);
 
             if (datasetType == "AMTv2")
             {
-                GetAmtv2Files(localFile);
+                GetAmtv2Files(dir);
             }
             else if (datasetType == "AMT")
             {
-                GetAmtFiles(localFile);
+                GetAmtFiles(dir);
             }
             else if (datasetType == "SNOMED")
             {
-                GetSnomedFiles(localFile);
+                GetSnomedFiles(dir);
             }
             else
             {
-                GetPbsFileXML(localFile);
+                GetPbsFileXML(dir);
             }
             // Success depends only on the three path fields being non-empty; the relationship path
             // is not checked.
@@ -428,9 +426,8 @@ namespace Torvirix.CDAValidation.Bal
                     _languageFile = files[0].FullName;
                 }
             }
-            catch (Exception e)
-            { };
-            return;
+            catch (Exception)
+            { }
         }
 
         /// <summary>
@@ -446,7 +443,7 @@ namespace Torvirix.CDAValidation.Bal
             }
             for (int i = 1; i <= 3; i++)
             {
-                strSQL = (File.ReadAllText("Resources\\CreateSnomedTempTables" + i + ".sql"));
+                strSQL = File.ReadAllText("Resources\\CreateSnomedTempTables" + i + ".sql");
                 _dbHelper.ExecuteNonQuery(strSQL);
             }
             BulkInsertFromCSV(_conceptFileName, "Concepts", '\t', 5, true, 3);
@@ -469,7 +466,7 @@ namespace Torvirix.CDAValidation.Bal
                 string tablename = rs.RefSetCode.Substring(0, rs.RefSetCode.IndexOf("(")).Replace(" ", "");
                 string option = tablename == "ARTGID" ? "1" : tablename == "UnitOfUseQuantity" ? "2" : tablename == "AssociationReference" ? "3" : tablename == "SubstanceMap" ? "4" : "";
                 DropConceptsTableIfExists(tablename);
-                strSQL = (File.ReadAllText("Resources\\CreateSnomedRefSetTable" + option + ".sql"));
+                strSQL = File.ReadAllText("Resources\\CreateSnomedRefSetTable" + option + ".sql");
                 _dbHelper.ExecuteNonQuery((new Regex("#tablename#")).Replace(strSQL, tablename));
                 BulkInsertFromCSV(rs.FileName, tablename, '\t', option == "1" || option == "3" ? 7 : option == "2" ? 9 : option == "4" ? 8 : 6, true, 3, true);
                 _dbHelper.ExecuteNonQuery(string.Format("UPDATE {0} SET RefSet = '{1}'", tablename, rs.RefSetCode));
@@ -640,13 +637,13 @@ namespace Torvirix.CDAValidation.Bal
                     // AssociationReference uses CreateSnomedTable1.sql, SubstanceMap uses
                     // CreateSnomedTable2.sql, and every other refset uses CreateSnomedTable.sql.
                     string extension = item.TableName == "AssociationReference" ? "1" : (item.TableName == "SubstanceMap" ? "2" : "");
-                    strSQL = (File.ReadAllText("Resources\\CreateSnomedTable" + extension + ".sql"));
+                    strSQL = File.ReadAllText("Resources\\CreateSnomedTable" + extension + ".sql");
                     strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
                     strSQL = (new Regex("#tablename#")).Replace(strSQL, item.TableName);
                     _dbHelper.ExecuteNonQuery(strSQL);
                 }
             }
-            strSQL = (File.ReadAllText("Resources\\CreateSnomedFullTable.sql"));
+            strSQL = File.ReadAllText("Resources\\CreateSnomedFullTable.sql");
             strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
             _dbHelper.ExecuteNonQuery(strSQL);
 
@@ -675,7 +672,7 @@ namespace Torvirix.CDAValidation.Bal
                         SqlCommand command = new SqlCommand();
                         command.Connection = conn;
 
-                        command.CommandText = $"DELETE FROM tbl_conceptqry WHERE codesystemname in ('{"PBS TO MPP (PTM)"}', '{"MPX TO WHO ATC (MTW)"}')";
+                        command.CommandText = "DELETE FROM tbl_conceptqry WHERE codesystemname in ('PBS TO MPP (PTM)', 'MPX TO WHO ATC (MTW)')";
                         command.ExecuteNonQuery();
 
                         foreach (FileSystemInfo file in files)
@@ -724,9 +721,8 @@ namespace Torvirix.CDAValidation.Bal
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string test = e.Message;
                 throw;
             }
         }
@@ -769,9 +765,9 @@ namespace Torvirix.CDAValidation.Bal
             DropConceptsTableIfExists("Concepts");
             DropConceptsTableIfExists("Descriptions");
 
-            string strSQL = (File.ReadAllText("Resources\\CreateAmtv2TempTables1.sql"));
+            string strSQL = File.ReadAllText("Resources\\CreateAmtv2TempTables1.sql");
             _dbHelper.ExecuteNonQuery(strSQL);
-            strSQL = (File.ReadAllText("Resources\\CreateAmtv2TempTables2.sql"));
+            strSQL = File.ReadAllText("Resources\\CreateAmtv2TempTables2.sql");
             _dbHelper.ExecuteNonQuery(strSQL);
             BulkInsertFromCSV(_conceptFileName, "Concepts", '\t', 9, true, 0);
             BulkInsertFromCSV(_descriptionFileName, "Descriptions", '\t', 14, true, 6);
@@ -789,10 +785,10 @@ namespace Torvirix.CDAValidation.Bal
                 // The table name is the code text before "(" with spaces removed, so "Trade
                 // Product Pack (TPP)" becomes "TradeProductPack". These names match the list in
                 // CopyAmtv2DataIntoConceptTable.
-                string tablename = string.Format("{0}", rs.RefSetCode.Substring(0, rs.RefSetCode.IndexOf("(")).Replace(" ", ""));
+                string tablename = rs.RefSetCode.Substring(0, rs.RefSetCode.IndexOf("(")).Replace(" ", "");
                 DropConceptsTableIfExists(tablename);
 
-                strSQL = (File.ReadAllText("Resources\\CreateAmtv2RefSetTable.sql"));
+                strSQL = File.ReadAllText("Resources\\CreateAmtv2RefSetTable.sql");
                 strSQL = (new Regex("#tablename#")).Replace(strSQL, tablename);
                 _dbHelper.ExecuteNonQuery(strSQL);
 
@@ -864,7 +860,7 @@ namespace Torvirix.CDAValidation.Bal
 
             foreach (var item in lst)
             {
-                strSQL = (File.ReadAllText("Resources\\CreateAmtv2Table.sql"));
+                strSQL = File.ReadAllText("Resources\\CreateAmtv2Table.sql");
                 strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
                 strSQL = (new Regex("#tablename#")).Replace(strSQL, item);
                 _dbHelper.ExecuteNonQuery(strSQL);
@@ -891,12 +887,12 @@ namespace Torvirix.CDAValidation.Bal
             {
                 // Derives the table name as LoadAmtv2Refsets does. "ARTGID (ARTG)" becomes
                 // "ARTGID" and "Unit Of Use Quantity (UUQ)" becomes "UnitOfUseQuantity".
-                string tablename = string.Format("{0}", rs.RefSetCode.Substring(0, rs.RefSetCode.IndexOf("(")).Replace(" ", ""));
+                string tablename = rs.RefSetCode.Substring(0, rs.RefSetCode.IndexOf("(")).Replace(" ", "");
                 DropConceptsTableIfExists(tablename);
 
                 // ARTGID and UnitOfUseQuantity get their own creation scripts and column counts: 7
                 // and 9 columns against 6 for the product refsets.
-                strSQL = (File.ReadAllText("Resources\\CreateSnomedRefSetTable" + (tablename == "ARTGID" ? "1" : (tablename == "UnitOfUseQuantity" ? "2" : "")) + ".sql"));
+                strSQL = File.ReadAllText("Resources\\CreateSnomedRefSetTable" + (tablename == "ARTGID" ? "1" : (tablename == "UnitOfUseQuantity" ? "2" : "")) + ".sql");
                 strSQL = (new Regex("#tablename#")).Replace(strSQL, tablename);
                 _dbHelper.ExecuteNonQuery(strSQL);
 
@@ -986,7 +982,7 @@ namespace Torvirix.CDAValidation.Bal
 
             foreach (var item in lst)
             {
-                strSQL = (File.ReadAllText("Resources\\CreateAmtTable.sql"));
+                strSQL = File.ReadAllText("Resources\\CreateAmtTable.sql");
                 strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
                 strSQL = (new Regex("#tablename#")).Replace(strSQL, item);
                 _dbHelper.ExecuteNonQuery(strSQL);
@@ -1039,7 +1035,7 @@ namespace Torvirix.CDAValidation.Bal
         private void CreateAndBulkLoadPbsTempTable()
         {
             DropConceptsTableIfExists("Concepts");
-            string strSQL = (File.ReadAllText("Resources\\CreatePbsXmlTempTable.sql"));
+            string strSQL = File.ReadAllText("Resources\\CreatePbsXmlTempTable.sql");
             _dbHelper.ExecuteNonQuery(strSQL);
             string xpath = "/pbs:root/pbs:organisations-list/pbs:organisation";
             // Organisation codes longer than 1 character are kept. For prescribing rules the
@@ -1059,15 +1055,15 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         private void CopyDataIntoConceptTable()
         {
-            string strSQL = (File.ReadAllText("Resources\\CreatePbsTable1.sql"));
+            string strSQL = File.ReadAllText("Resources\\CreatePbsTable1.sql");
             strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
             _dbHelper.ExecuteNonQuery(strSQL);
 
-            strSQL = (File.ReadAllText("Resources\\CreatePbsTable2.sql"));
+            strSQL = File.ReadAllText("Resources\\CreatePbsTable2.sql");
             strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
             _dbHelper.ExecuteNonQuery(strSQL);
 
-            strSQL = (File.ReadAllText("Resources\\CreatePbsTable3.sql"));
+            strSQL = File.ReadAllText("Resources\\CreatePbsTable3.sql");
             strSQL = (new Regex("#version#")).Replace(strSQL, _currentVersion);
             _dbHelper.ExecuteNonQuery(strSQL);
         }
@@ -1095,13 +1091,11 @@ namespace Torvirix.CDAValidation.Bal
                     // string.
                     if (hasRefsetField)
                     {
-                        clabels += ",@param" + (columns).ToString();
+                        clabels += ",@param" + columns.ToString();
                     }
 
                     conn.Open();
-                    SqlCommand command;
-
-                    command = new SqlCommand();
+                    SqlCommand command = new SqlCommand();
                     command.Connection = conn;
                     command.CommandText = "INSERT INTO " + table_name + " SELECT " + clabels;
 
@@ -1116,13 +1110,12 @@ namespace Torvirix.CDAValidation.Bal
 
                         for (int i = 0; i < columns; i++)
                         {
-                            string seg = segs[i];
-                            command.Parameters.AddWithValue("@param" + i.ToString(), seg);
+                            command.Parameters.AddWithValue("@param" + i.ToString(), segs[i]);
                         }
 
                         if (hasRefsetField)
                         {
-                            command.Parameters.AddWithValue("@param" + (columns).ToString(), "");
+                            command.Parameters.AddWithValue("@param" + columns.ToString(), "");
                         }
 
                         // activeField is 1-based: activeField 3 tests segs[2] and inserts the row
