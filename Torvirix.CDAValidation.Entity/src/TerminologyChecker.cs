@@ -13,6 +13,7 @@ using System.Data.SqlServerCe;
 using System.Linq;
 using System.Xml;
 using System.Xml.XPath;
+using Torvirix.CDAValidation.Entity;
 using Torvirix.DatabaseHelper.DatabaseHelper;
 using Torvirix.Utilities.XmlHelper;
 
@@ -124,8 +125,8 @@ namespace TerminologyChecker
         public IList<ValidationResult> ValidateTerminologyItems(XmlDocument document, IList<ValidationItem> items, bool checkVersion)
         {
             var ns = new XmlNamespaceManager(document.NameTable);
-            ns.AddNamespace("cda", "urn:hl7-org:v3");
-            ns.AddNamespace("ext", "http://ns.electronichealth.net.au/Ci/Cda/Extensions/3.0");
+            ns.AddNamespace("cda", Constants.Hl7Ns);
+            ns.AddNamespace("ext", Constants.ExtNs);
             var results = new List<ValidationResult>();
             foreach (var item in items)
             {

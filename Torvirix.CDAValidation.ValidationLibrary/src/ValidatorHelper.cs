@@ -137,8 +137,8 @@ namespace Torvirix.CDAValidation.ValidationLibrary
         /// </summary>
         public static string ZipFileName(ZipEntry file)
         {
-            string[] b = file.FileName.Split('/');
-            return b[b.Count() - 1];
+            string[] parts = file.FileName.Split('/');
+            return parts[parts.Length - 1];
         }
 
         /// <summary>
@@ -838,14 +838,14 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                 report.Add(sigVal);
                 foreach (var item in xmlDoc.GetElementsByTagName("Results"))
                 {
-                    XmlNodeList message = (((XmlElement)item).GetElementsByTagName("issue"));
-                    XElement report2 = rootEl.XPathSelectElement("/Report/Results", curmgr);
+                    XmlNodeList issues = ((XmlElement)item).GetElementsByTagName("issue");
+                    XElement results = rootEl.XPathSelectElement("/Report/Results", curmgr);
                     XElement anchortop = new XElement("a");
                     anchortop.Add(new XAttribute("name", "AnchorTop"));
                     anchortop.Add(new XAttribute("xmlns", ""));
-                    report2.AddBeforeSelf(anchortop);
-                    int c = 0;
-                    foreach (XmlElement m in message)
+                    results.AddBeforeSelf(anchortop);
+                    int issueNumber = 0;
+                    foreach (XmlElement m in issues)
                     {
                         string path = XmlHelper.FindXPath(m);
                         XmlNodeList context = m.GetElementsByTagName("context");
@@ -856,24 +856,24 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                             string isocon = isocontext.Item(0).InnerText;
                             messages.Add(m.GetElementsByTagName("message").Item(0).InnerText.Trim());
                             tests.Add(m.GetElementsByTagName("test").Item(0).InnerText);
-                            string[] x = con.Split('/');
+                            string[] steps = con.Split('/');
                             string xpath = "./";
                             if (isocon != "true")
                             {
-                                foreach (String s in x)
+                                foreach (String step in steps)
                                 {
-                                    if (!string.IsNullOrEmpty(s))
+                                    if (!string.IsNullOrEmpty(step))
                                     {
-                                        string z = "";
-                                        int elEnd = s.IndexOf('[');
-                                        z = elEnd > 0 ? s.Substring(0, elEnd) : s;
-                                        string y = elEnd > 0 ? s.Substring(elEnd, s.Length - elEnd) : "";
-                                        int nsPos = z.IndexOf(":");
+                                        string stepName = "";
+                                        int elEnd = step.IndexOf('[');
+                                        stepName = elEnd > 0 ? step.Substring(0, elEnd) : step;
+                                        string predicate = elEnd > 0 ? step.Substring(elEnd, step.Length - elEnd) : "";
+                                        int nsPos = stepName.IndexOf(":");
                                         if (nsPos > 0)
                                         {
-                                            z = z.Substring(nsPos + 1, z.Length - nsPos - 1);
+                                            stepName = stepName.Substring(nsPos + 1, stepName.Length - nsPos - 1);
                                         }
-                                        xpath = xpath + "/*[local-name()='" + z + "']" + y;
+                                        xpath = xpath + "/*[local-name()='" + stepName + "']" + predicate;
                                     }
                                 }
                             }
@@ -882,37 +882,37 @@ namespace Torvirix.CDAValidation.ValidationLibrary
                                 xpath = xpath + con;
                             }
 
-                            c += 1;
-                            XElement cc = rootEl.XPathSelectElement(xpath);
-                            var bkm = new XElement("a");
-                            bkm.Add(new XAttribute("name", "yyy" + c.ToString()));
+                            issueNumber += 1;
+                            XElement contextElement = rootEl.XPathSelectElement(xpath);
+                            var bookmark = new XElement("a");
+                            bookmark.Add(new XAttribute("name", "yyy" + issueNumber.ToString()));
 
-                            if (cc != null)
+                            if (contextElement != null)
                             {
-                                if (cc.Name.LocalName.Equals("ClinicalDocument"))
+                                if (contextElement.Name.LocalName.Equals("ClinicalDocument"))
                                 {
-                                    cc.AddFirst(bkm);
+                                    contextElement.AddFirst(bookmark);
                                 }
                                 else
                                 {
-                                    cc.AddBeforeSelf(bkm);
+                                    contextElement.AddBeforeSelf(bookmark);
                                 }
                             }
                             XElement test = rootEl.XPathSelectElement(path + "/test", curmgr);
-                            var hrf = new XElement("a");
-                            hrf.Add(new XAttribute("href", "#" + "yyy" + c.ToString()));
-                            hrf.Value = "Go to Issue";
-                            test.Add(hrf);
+                            var link = new XElement("a");
+                            link.Add(new XAttribute("href", "#" + "yyy" + issueNumber.ToString()));
+                            link.Value = "Go to Issue";
+                            test.Add(link);
                         }
                     }
                 }
-                XElement cd = rootEl.XPathSelectElement("/Report[1]/TestObject[1]/" + nsPrefix + ":ClinicalDocument", curmgr);
-                if (cd != null)
+                XElement clinicalDocument = rootEl.XPathSelectElement("/Report[1]/TestObject[1]/" + nsPrefix + ":ClinicalDocument", curmgr);
+                if (clinicalDocument != null)
                 {
-                    XElement df = new XElement("ClinicalDocumentNew");
-                    string cldoc = cd.ToString();
-                    df.Value = cldoc;
-                    cd.Parent.Add(df);
+                    XElement clinicalDocumentNew = new XElement("ClinicalDocumentNew");
+                    string clinicalDocumentText = clinicalDocument.ToString();
+                    clinicalDocumentNew.Value = clinicalDocumentText;
+                    clinicalDocument.Parent.Add(clinicalDocumentNew);
 
                     string xml = Serialize(rootEl);
                     for (int i = 1; i <= messages.Count; i++)
