@@ -500,8 +500,7 @@ namespace Torvirix.CDAValidation.Bal
                 var option = tname == "ARTGID" ? "1" : tname == "UnitOfUseQuantity" ? "2" : tname == "AssociationReference" ? "3" : tname == "SubstanceMap" ? "4" : "";
                 DropConceptsTableIfExists(tname);
                 var script = File.ReadAllText("Resources\\CreateSnomedRefSetTable" + option + ".sql");
-                var re = new Regex("#tablename#");
-                script = re.Replace(script, tname);
+                script = new Regex("#tablename#").Replace(script, tname);
                 _dbHelper.ExecuteNonQuery(script);
                 // The column count must match both the file and the chosen script: 7 for ARTGID
                 // and AssociationReference, 9 for UnitOfUseQuantity, 8 for SubstanceMap and 6
@@ -664,10 +663,8 @@ namespace Torvirix.CDAValidation.Bal
                 {
                     var option = refset.TableName == "AssociationReference" ? "1" : refset.TableName == "SubstanceMap" ? "2" : ""; 
                     var script = File.ReadAllText("Resources\\CreateSnomedTable" + option + ".sql");
-                    var re = new Regex("#version#");
-                    script = re.Replace(script, _currentVersion);
-                    var re1 = new Regex("#tablename#");
-                    script = re1.Replace(script, refset.TableName);
+                    script = new Regex("#version#").Replace(script, _currentVersion);
+                    script = new Regex("#tablename#").Replace(script, refset.TableName);
                     _dbHelper.ExecuteNonQuery(script);
                     // delete the temp table
                     DropConceptsTableIfExists(refset.TableName);
@@ -676,8 +673,7 @@ namespace Torvirix.CDAValidation.Bal
 
             // just get rest in snomed table
             var script2 = File.ReadAllText("Resources\\CreateSnomedFullTable.sql");
-            var re2 = new Regex("#version#");
-            script2 = re2.Replace(script2, _currentVersion);
+            script2 = new Regex("#version#").Replace(script2, _currentVersion);
             _dbHelper.ExecuteNonQuery(script2);
 
             CopyAmtDataIntoConceptTable();
@@ -719,28 +715,28 @@ namespace Torvirix.CDAValidation.Bal
                             rs = cmd.ExecuteResultSet(ResultSetOptions.Updatable);
                             foreach (string line in lines)
                             {
-                                // Each line is "code~value". A line without '~' makes arr[1]
+                                // Each line is "code~value". A line without '~' makes segs[1]
                                 // throw, which ends the whole import and fails LoadData.
-                                var arr = line.Split('~');
+                                var segs = line.Split('~');
                                 // Values containing '!' or '|', or longer than 18 characters, are
                                 // skipped. For example, a value of 19 characters is dropped, while
                                 // one of 18 is kept.
-                                if (!arr[1].Contains("!") && !arr[1].Contains("|") && arr[1].Length<=18)
+                                if (!segs[1].Contains("!") && !segs[1].Contains("|") && segs[1].Length<=18)
                                 {
                                     // Fields are written by column position into tbl_conceptqry,
                                     // so this order depends on that table's column layout.
-                                    SqlCeUpdatableRecord rec1 = rs.CreateRecord();
-                                    rec1.SetString(0, arr[0]);
-                                    rec1.SetString(1, codeSystem);
-                                    rec1.SetString(2, codeSystemName);
-                                    rec1.SetString(3, "Special");
-                                    rec1.SetString(4,"");
-                                    rec1.SetString(5, codeSystemName);
-                                    rec1.SetString(6, "");
-                                    rec1.SetString(7, "");
-                                    rec1.SetString(8, arr[1]);
-                                    rec1.SetString(9, "");
-                                    rs.Insert(rec1);
+                                    SqlCeUpdatableRecord record = rs.CreateRecord();
+                                    record.SetString(0, segs[0]);
+                                    record.SetString(1, codeSystem);
+                                    record.SetString(2, codeSystemName);
+                                    record.SetString(3, "Special");
+                                    record.SetString(4,"");
+                                    record.SetString(5, codeSystemName);
+                                    record.SetString(6, "");
+                                    record.SetString(7, "");
+                                    record.SetString(8, segs[1]);
+                                    record.SetString(9, "");
+                                    rs.Insert(record);
                                 } 
                                 
                             }
@@ -816,8 +812,7 @@ namespace Torvirix.CDAValidation.Bal
                 var tname = refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", "");
                 DropConceptsTableIfExists(tname);
                 var script = File.ReadAllText("Resources\\CreateAmtv2RefSetTable.sql");
-                var re = new Regex("#tablename#");
-                script = re.Replace(script, tname);
+                script = new Regex("#tablename#").Replace(script, tname);
                 _dbHelper.ExecuteNonQuery(script);
 
                 BulkInsertFromCSV(refset.FileName, tname, '\t', 7, true, 3, false);
@@ -888,10 +883,8 @@ namespace Torvirix.CDAValidation.Bal
             {
                 // add new entries to database, and delete from temp table
                 var script = File.ReadAllText("Resources\\CreateAmtv2Table.sql");
-                var re = new Regex("#version#");
-                script = re.Replace(script, _currentVersion);
-                var re1 = new Regex("#tablename#");
-                script = re1.Replace(script, refset);
+                script = new Regex("#version#").Replace(script, _currentVersion);
+                script = new Regex("#tablename#").Replace(script, refset);
                 _dbHelper.ExecuteNonQuery(script);
 
                 // delete the temp table
@@ -925,8 +918,7 @@ namespace Torvirix.CDAValidation.Bal
                 var tname = refset.RefSetCode.Substring(0, refset.RefSetCode.IndexOf("(")).Replace(" ", "");
                 DropConceptsTableIfExists(tname);
                 var script = File.ReadAllText("Resources\\CreateSnomedRefSetTable.sql");
-                var re = new Regex("#tablename#");
-                script = re.Replace(script, tname);
+                script = new Regex("#tablename#").Replace(script, tname);
                 _dbHelper.ExecuteNonQuery(script);
 
                 BulkInsertFromCSV(refset.FileName, tname, '\t', 6, true, 3, false);
@@ -996,10 +988,8 @@ namespace Torvirix.CDAValidation.Bal
             {
                 // add new entries to database, and delete from temp table
                 var script = File.ReadAllText("Resources\\CreateAmtTable.sql");
-                var re = new Regex("#version#");
-                script = re.Replace(script, _currentVersion);
-                var re1 = new Regex("#tablename#");
-                script = re1.Replace(script, refset);
+                script = new Regex("#version#").Replace(script, _currentVersion);
+                script = new Regex("#tablename#").Replace(script, refset);
                 _dbHelper.ExecuteNonQuery(script);
 
                 // delete the temp table
@@ -1055,18 +1045,15 @@ namespace Torvirix.CDAValidation.Bal
         private void CopyDataIntoConceptTable()
         {
             var script = File.ReadAllText("Resources\\CreatePbsTable1.sql");
-            var re = new Regex("#version#");
-            script = re.Replace(script, _currentVersion);
+            script = new Regex("#version#").Replace(script, _currentVersion);
             _dbHelper.ExecuteNonQuery(script);
 
             script = File.ReadAllText("Resources\\CreatePbsTable2.sql");
-            var re1 = new Regex("#version#");
-            script = re1.Replace(script, _currentVersion);
+            script = new Regex("#version#").Replace(script, _currentVersion);
             _dbHelper.ExecuteNonQuery(script);
 
             script = File.ReadAllText("Resources\\CreatePbsTable3.sql");
-            var re2 = new Regex("#version#");
-            script = re2.Replace(script, _currentVersion);
+            script = new Regex("#version#").Replace(script, _currentVersion);
             _dbHelper.ExecuteNonQuery(script);
 
             // get rid of temo table
@@ -1103,23 +1090,23 @@ namespace Torvirix.CDAValidation.Bal
                     while ((strline = sr.ReadLine()) != null)
                     {
                         var values = strline.Split(splitter);
-                        SqlCeUpdatableRecord rec1 = rs.CreateRecord();
+                        SqlCeUpdatableRecord record = rs.CreateRecord();
 
                         for (int i = 0; i < columns; i++)
                         {
-                            rec1.SetString(i, values[i]);
+                            record.SetString(i, values[i]);
                         }
 
                         if (activeField > 0)
                         {
                             if (values[activeField - 1] == "1")
                             {
-                                rs.Insert(rec1);
+                                rs.Insert(record);
                             }
                         }
                         else
                         {
-                            rs.Insert(rec1);
+                            rs.Insert(record);
                         }
                     }
 
@@ -1160,7 +1147,7 @@ namespace Torvirix.CDAValidation.Bal
                 SqlCeResultSet rs = cmd.ExecuteResultSet(ResultSetOptions.Updatable);
 
                 var nodes = doc.SelectNodes(xpath, nsmgr);
-                SqlCeUpdatableRecord rec1;
+                SqlCeUpdatableRecord record;
                 foreach (XmlNode node in nodes)
                 {
                     // A selected node without the code child makes this throw
@@ -1170,12 +1157,12 @@ namespace Torvirix.CDAValidation.Bal
                     if (code.Length > minLength && effective != null)
                     {
                         string title = node.SelectSingleNode(titleName, nsmgr).InnerText;
-                        rec1 = rs.CreateRecord();
+                        record = rs.CreateRecord();
                         // Only the first two columns are set, so any other Concepts columns get
                         // their defaults.
-                        rec1.SetString(0, code);
-                        rec1.SetString(1, title);
-                        rs.Insert(rec1);
+                        record.SetString(0, code);
+                        record.SetString(1, title);
+                        rs.Insert(record);
                     }
                 }
 

@@ -58,8 +58,7 @@ namespace Torvirix.CDAValidation.ValidationLibrary
 
                 // ValidationResult is read without a null check, so every test case must have one
                 // set.
-                var vr = testCase.ValidationResult;
-                var codedText = vr.CodedText;
+                var codedText = testCase.ValidationResult.CodedText;
                 // Code, CodeSystem and DisplayName are written only when a coded value exists.
                 // Otherwise Result holds only the status parts added below.
                 if (codedText != null)

@@ -37,12 +37,12 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
             request.ContentType = "application/json; charset=utf-8";
 
             var serializer = new DataContractJsonSerializer(cdainfo.GetType());
-            MemoryStream mm = new MemoryStream();
-            serializer.WriteObject(mm, cdainfo);
-            string j = Encoding.UTF8.GetString(mm.ToArray());
+            MemoryStream stream = new MemoryStream();
+            serializer.WriteObject(stream, cdainfo);
+            string json = Encoding.UTF8.GetString(stream.ToArray());
 
             var streamWriter = new StreamWriter(request.GetRequestStream());
-            streamWriter.Write(j);
+            streamWriter.Write(json);
             streamWriter.Close();
             try {
                 using (var httpResponse = (HttpWebResponse)request.GetResponse()) {
