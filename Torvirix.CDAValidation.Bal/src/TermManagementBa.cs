@@ -685,71 +685,64 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         private void ImportCustomPBSMPPWHOFile(string fileFolderName)
         {
-            try
+            var dir = new DirectoryInfo(@fileFolderName);
+            FileSystemInfo[] fileEntries = dir.GetFileSystemInfos("MegaMap_*_To_*_*.txt", SearchOption.TopDirectoryOnly);
+            if (fileEntries.Length == 2)
             {
-                var dir = new DirectoryInfo(@fileFolderName);
-                FileSystemInfo[] fileEntries = dir.GetFileSystemInfos("MegaMap_*_To_*_*.txt", SearchOption.TopDirectoryOnly);
-                if (fileEntries.Length == 2)
+                using (SqlCeConnection scon = new SqlCeConnection(_terminologyConnectionString))
                 {
-                    using (SqlCeConnection scon = new SqlCeConnection(_terminologyConnectionString))
+                    SqlCeCommand cmd = new SqlCeCommand();
+                    SqlCeResultSet rs = null;
+                    scon.Open();
+                    cmd.Connection = scon;
+                    // Clears all earlier rows for both mapping names, whatever their version,
+                    // before reinserting, so repeated imports do not pile up.
+                    cmd.CommandText = string.Format("DELETE FROM tbl_conceptqry WHERE codesystemname in ('{0}', '{1}')", "PBS TO MPP (PTM)", "MPX TO WHO ATC (MTW)");
+                    cmd.ExecuteNonQuery();
+                    foreach (var fileEntry in fileEntries)
                     {
-                        SqlCeCommand cmd = new SqlCeCommand();
-                        SqlCeResultSet rs = null;
-                        scon.Open();
-                        cmd.Connection = scon;
-                        // Clears all earlier rows for both mapping names, whatever their version,
-                        // before reinserting, so repeated imports do not pile up.
-                        cmd.CommandText = string.Format("DELETE FROM tbl_conceptqry WHERE codesystemname in ('{0}', '{1}')", "PBS TO MPP (PTM)", "MPX TO WHO ATC (MTW)");
-                        cmd.ExecuteNonQuery();
-                        foreach (var fileEntry in fileEntries)
+                        string[] lines = File.ReadAllLines(fileEntry.FullName);
+                        // The file-name prefix decides both the code-system name and
+                        // identifier. Any MegaMap file that is not PBS-to-MPP is treated as
+                        // the WHO ATC mapping.
+                        var codeSystemName = fileEntry.Name.StartsWith("MegaMap_PBS_To_MPP") ? "PBS TO MPP (PTM)" : "MPX TO WHO ATC (MTW)";
+                        var codeSystem = fileEntry.Name.StartsWith("MegaMap_PBS_To_MPP") ? "1.2.36.1.2001.1005.22" : "2.16.840.1.113883.6.96";
+                        cmd.CommandText = "tbl_conceptqry";
+                        cmd.CommandType = CommandType.TableDirect;
+                        rs?.Dispose();
+                        rs = cmd.ExecuteResultSet(ResultSetOptions.Updatable);
+                        foreach (string line in lines)
                         {
-                            string[] lines = File.ReadAllLines(fileEntry.FullName);
-                            // The file-name prefix decides both the code-system name and
-                            // identifier. Any MegaMap file that is not PBS-to-MPP is treated as
-                            // the WHO ATC mapping.
-                            var codeSystemName = fileEntry.Name.StartsWith("MegaMap_PBS_To_MPP") ? "PBS TO MPP (PTM)" : "MPX TO WHO ATC (MTW)";
-                            var codeSystem = fileEntry.Name.StartsWith("MegaMap_PBS_To_MPP") ? "1.2.36.1.2001.1005.22" : "2.16.840.1.113883.6.96";
-                            cmd.CommandText = "tbl_conceptqry";
-                            cmd.CommandType = CommandType.TableDirect;
-                            rs?.Dispose();
-                            rs = cmd.ExecuteResultSet(ResultSetOptions.Updatable);
-                            foreach (string line in lines)
+                            // Each line is "code~value". A line without '~' makes segs[1]
+                            // throw, which ends the whole import and fails LoadData.
+                            var segs = line.Split('~');
+                            // Values containing '!' or '|', or longer than 18 characters, are
+                            // skipped. For example, a value of 19 characters is dropped, while
+                            // one of 18 is kept.
+                            if (!segs[1].Contains("!") && !segs[1].Contains("|") && segs[1].Length<=18)
                             {
-                                // Each line is "code~value". A line without '~' makes segs[1]
-                                // throw, which ends the whole import and fails LoadData.
-                                var segs = line.Split('~');
-                                // Values containing '!' or '|', or longer than 18 characters, are
-                                // skipped. For example, a value of 19 characters is dropped, while
-                                // one of 18 is kept.
-                                if (!segs[1].Contains("!") && !segs[1].Contains("|") && segs[1].Length<=18)
-                                {
-                                    // Fields are written by column position into tbl_conceptqry,
-                                    // so this order depends on that table's column layout.
-                                    SqlCeUpdatableRecord record = rs.CreateRecord();
-                                    record.SetString(0, segs[0]);
-                                    record.SetString(1, codeSystem);
-                                    record.SetString(2, codeSystemName);
-                                    record.SetString(3, "Special");
-                                    record.SetString(4,"");
-                                    record.SetString(5, codeSystemName);
-                                    record.SetString(6, "");
-                                    record.SetString(7, "");
-                                    record.SetString(8, segs[1]);
-                                    record.SetString(9, "");
-                                    rs.Insert(record);
-                                } 
-                                
-                            }
+                                // Fields are written by column position into tbl_conceptqry,
+                                // so this order depends on that table's column layout.
+                                SqlCeUpdatableRecord record = rs.CreateRecord();
+                                record.SetString(0, segs[0]);
+                                record.SetString(1, codeSystem);
+                                record.SetString(2, codeSystemName);
+                                record.SetString(3, "Special");
+                                record.SetString(4,"");
+                                record.SetString(5, codeSystemName);
+                                record.SetString(6, "");
+                                record.SetString(7, "");
+                                record.SetString(8, segs[1]);
+                                record.SetString(9, "");
+                                rs.Insert(record);
+                            } 
+                            
                         }
-                        rs.Close();
-                        rs.Dispose();
-                        cmd.Dispose();
                     }
+                    rs.Close();
+                    rs.Dispose();
+                    cmd.Dispose();
                 }
-            }
-            catch (Exception)
-            {
-                throw;
             }
         }
 

@@ -659,71 +659,64 @@ namespace Torvirix.CDAValidation.Bal
         /// </summary>
         private void ImportCustomPBSMPPWHOFile(string fileFolderName)
         {
-            try
+            // Import PBSMPP and MPPWHO mapping files
+            DirectoryInfo dir = new DirectoryInfo(fileFolderName);
+            FileSystemInfo[] files = dir.GetFileSystemInfos(@"MegaMap_*_To_*_*.txt", SearchOption.TopDirectoryOnly);
+            if (files.Length == 2)
             {
-                // Import PBSMPP and MPPWHO mapping files
-                DirectoryInfo dir = new DirectoryInfo(fileFolderName);
-                FileSystemInfo[] files = dir.GetFileSystemInfos(@"MegaMap_*_To_*_*.txt", SearchOption.TopDirectoryOnly);
-                if (files.Length == 2)
+                using (SqlConnection conn = new SqlConnection(_terminologyConnectionString))
                 {
-                    using (SqlConnection conn = new SqlConnection(_terminologyConnectionString))
+                    conn.Open();
+                    SqlCommand command = new SqlCommand();
+                    command.Connection = conn;
+
+                    command.CommandText = "DELETE FROM tbl_conceptqry WHERE codesystemname in ('PBS TO MPP (PTM)', 'MPX TO WHO ATC (MTW)')";
+                    command.ExecuteNonQuery();
+
+                    foreach (FileSystemInfo file in files)
                     {
-                        conn.Open();
-                        SqlCommand command = new SqlCommand();
-                        command.Connection = conn;
+                        string[] lines = File.ReadAllLines(file.FullName);
+                        // The file-name prefix decides the map: files starting
+                        // "MegaMap_PBS_To_MPP" get the PBS-to-MPP name and system, and the
+                        // other file gets the WHO ATC pair.
+                        string mapname = file.Name.StartsWith("MegaMap_PBS_To_MPP") ? "PBS TO MPP (PTM)" : "MPX TO WHO ATC (MTW)";
+                        string mapsystem = file.Name.StartsWith("MegaMap_PBS_To_MPP") ? "1.2.36.1.2001.1005.22" : "2.16.840.1.113883.6.96";
 
-                        command.CommandText = "DELETE FROM tbl_conceptqry WHERE codesystemname in ('PBS TO MPP (PTM)', 'MPX TO WHO ATC (MTW)')";
-                        command.ExecuteNonQuery();
-
-                        foreach (FileSystemInfo file in files)
+                        string clabels = "@param0";
+                        for (int i = 1; i < 10; i++)
                         {
-                            string[] lines = File.ReadAllLines(file.FullName);
-                            // The file-name prefix decides the map: files starting
-                            // "MegaMap_PBS_To_MPP" get the PBS-to-MPP name and system, and the
-                            // other file gets the WHO ATC pair.
-                            string mapname = file.Name.StartsWith("MegaMap_PBS_To_MPP") ? "PBS TO MPP (PTM)" : "MPX TO WHO ATC (MTW)";
-                            string mapsystem = file.Name.StartsWith("MegaMap_PBS_To_MPP") ? "1.2.36.1.2001.1005.22" : "2.16.840.1.113883.6.96";
-
-                            string clabels = "@param0";
-                            for (int i = 1; i < 10; i++)
-                            {
-                                clabels += ",@param" + i.ToString();
-                            }
-                            // The insert is positional, so the ten parameters must follow the
-                            // column order of tbl_conceptqry.
-                            command.CommandText = "INSERT INTO tbl_conceptqry SELECT " + clabels;
-                            foreach (string line in lines)
-                            {
-                                // Each line is split on '~'. The first field becomes the code in
-                                // @param0 and the second field goes to @param8.
-                                string[] segs = line.Split('~');
-                                command.Parameters.AddWithValue("@param0", segs[0]);
-                                command.Parameters.AddWithValue("@param1", mapsystem);
-                                command.Parameters.AddWithValue("@param2", mapname);
-
-                                command.Parameters.AddWithValue("@param3", "Special");
-                                command.Parameters.AddWithValue("@param4", "");
-
-                                command.Parameters.AddWithValue("@param5", mapname);
-                                command.Parameters.AddWithValue("@param6", "");
-                                command.Parameters.AddWithValue("@param7", "");
-
-                                command.Parameters.AddWithValue("@param8", segs[1]);
-                                command.Parameters.AddWithValue("@param9", "");
-
-                                command.ExecuteNonQuery();
-                                // Parameters are cleared after every row because the same command
-                                // is reused and adding the same names again would fail.
-                                command.Parameters.Clear();
-                            }
+                            clabels += ",@param" + i.ToString();
                         }
-                        command.Dispose();
+                        // The insert is positional, so the ten parameters must follow the
+                        // column order of tbl_conceptqry.
+                        command.CommandText = "INSERT INTO tbl_conceptqry SELECT " + clabels;
+                        foreach (string line in lines)
+                        {
+                            // Each line is split on '~'. The first field becomes the code in
+                            // @param0 and the second field goes to @param8.
+                            string[] segs = line.Split('~');
+                            command.Parameters.AddWithValue("@param0", segs[0]);
+                            command.Parameters.AddWithValue("@param1", mapsystem);
+                            command.Parameters.AddWithValue("@param2", mapname);
+
+                            command.Parameters.AddWithValue("@param3", "Special");
+                            command.Parameters.AddWithValue("@param4", "");
+
+                            command.Parameters.AddWithValue("@param5", mapname);
+                            command.Parameters.AddWithValue("@param6", "");
+                            command.Parameters.AddWithValue("@param7", "");
+
+                            command.Parameters.AddWithValue("@param8", segs[1]);
+                            command.Parameters.AddWithValue("@param9", "");
+
+                            command.ExecuteNonQuery();
+                            // Parameters are cleared after every row because the same command
+                            // is reused and adding the same names again would fail.
+                            command.Parameters.Clear();
+                        }
                     }
+                    command.Dispose();
                 }
-            }
-            catch (Exception)
-            {
-                throw;
             }
         }
 

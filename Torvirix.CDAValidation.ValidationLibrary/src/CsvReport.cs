@@ -156,136 +156,130 @@ namespace Torvirix.CDAValidation.ValidationLibrary {
             if (ctx.AdditonalRulesValidationResult == null)
                 ctx.AdditonalRulesValidationResult = new Result();
 
-            try {
-                // The document is reloaded from its InnerXml into a fresh XmlDocument. The cda
-                // prefix is bound to the HL7 namespace so that the XPath queries below can match
-                // its namespaced elements.
-                var originalDocument = new XmlDocument();
-                originalDocument.LoadXml(ctx.XMLDocument().InnerXml);
-                var ns = new XmlNamespaceManager(originalDocument.NameTable);
-                ns.AddNamespace("cda", Constants.Hl7Ns);
+            // The document is reloaded from its InnerXml into a fresh XmlDocument. The cda
+            // prefix is bound to the HL7 namespace so that the XPath queries below can match
+            // its namespaced elements.
+            var originalDocument = new XmlDocument();
+            originalDocument.LoadXml(ctx.XMLDocument().InnerXml);
+            var ns = new XmlNamespaceManager(originalDocument.NameTable);
+            ns.AddNamespace("cda", Constants.Hl7Ns);
 
-                // get creation date and organisation name
-                var nDate = originalDocument.SelectSingleNode("/cda:ClinicalDocument/cda:effectiveTime/@value", ns);
-                // The organisation column falls back to 'Not Specified' when the custodian
-                // organisation name is absent.
-                var nOrg = originalDocument.SelectSingleNode("/cda:ClinicalDocument/cda:custodian/cda:assignedCustodian/cda:representedCustodianOrganization/cda:name", ns);
-                var org = nOrg != null ? nOrg.InnerText : "Not Specified";
+            // get creation date and organisation name
+            var nDate = originalDocument.SelectSingleNode("/cda:ClinicalDocument/cda:effectiveTime/@value", ns);
+            // The organisation column falls back to 'Not Specified' when the custodian
+            // organisation name is absent.
+            var nOrg = originalDocument.SelectSingleNode("/cda:ClinicalDocument/cda:custodian/cda:assignedCustodian/cda:representedCustodianOrganization/cda:name", ns);
+            var org = nOrg != null ? nOrg.InnerText : "Not Specified";
 
-                // The document root id is converted for the second document id column. When the
-                // extension id is non-empty, it is appended to both ids after '^'.
-                XdsMetadataHelper.IdType? idUid;
-                var oid = XdsMetadataHelper.UuidToOid(ctx.DocumentRootId,out idUid);
+            // The document root id is converted for the second document id column. When the
+            // extension id is non-empty, it is appended to both ids after '^'.
+            XdsMetadataHelper.IdType? idUid;
+            var oid = XdsMetadataHelper.UuidToOid(ctx.DocumentRootId,out idUid);
 
 
-                // Report - template schematron errors
-                if (ctx.SchematronValidationResult.ResultXml != null) {
-                    // Each issue element gives one row built from its first message, flattened to
-                    // one line. Tabs and line breaks become spaces, and a single pass turns each
-                    // double space into one.
-                    var xml = XElement.Load(ctx.SchematronValidationResult.ResultXml.CreateNavigator().ReadSubtree());
-                    var issues = xml.Descendants("issue").ToList();
-                    foreach (var issue in issues) {
-                        var message = issue.Descendants("message").Select(cd => cd.Value).FirstOrDefault();
-                        var comment = message.Replace(Environment.NewLine," ").Replace("\t"," ").Replace("\r"," ").Replace("\n"," ").Replace("  ", " ").Trim();
-                        // These are nineteen fields in header order. Template rows are fixed at
-                        // priority HIGH, type Template and classification ERROR. The date and time
-                        // columns split effectiveTime after its eighth character; a 14-digit
-                        // value, for example, gives 8 date digits and 6 time digits, and a shorter
-                        // value leaves the time empty. Both columns read NA when the attribute is
-                        // missing.
-                        var fields = new List<string> {
-                            "'" + (nDate!=null?nDate.Value.Substring(0,Math.Min(8,nDate.Value.Length)):"NA"),
-                            "'" + (nDate!=null?nDate.Value.Substring(Math.Min(8,nDate.Value.Length)):"NA"),
-                            "", "HIGH", "Template", "ERROR", ctx.TemplateName, ctx.ConformanceLevel, ctx.TemplateId,
-                            ctx.DocumentRootId + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
-                            oid + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
-                            org,"'" + comment + "'","","","","","",""};
-                        var line = string.Join(delimiter, fields);
-                        retval.Add(line);
-                    }
+            // Report - template schematron errors
+            if (ctx.SchematronValidationResult.ResultXml != null) {
+                // Each issue element gives one row built from its first message, flattened to
+                // one line. Tabs and line breaks become spaces, and a single pass turns each
+                // double space into one.
+                var xml = XElement.Load(ctx.SchematronValidationResult.ResultXml.CreateNavigator().ReadSubtree());
+                var issues = xml.Descendants("issue").ToList();
+                foreach (var issue in issues) {
+                    var message = issue.Descendants("message").Select(cd => cd.Value).FirstOrDefault();
+                    var comment = message.Replace(Environment.NewLine," ").Replace("\t"," ").Replace("\r"," ").Replace("\n"," ").Replace("  ", " ").Trim();
+                    // These are nineteen fields in header order. Template rows are fixed at
+                    // priority HIGH, type Template and classification ERROR. The date and time
+                    // columns split effectiveTime after its eighth character; a 14-digit
+                    // value, for example, gives 8 date digits and 6 time digits, and a shorter
+                    // value leaves the time empty. Both columns read NA when the attribute is
+                    // missing.
+                    var fields = new List<string> {
+                        "'" + (nDate!=null?nDate.Value.Substring(0,Math.Min(8,nDate.Value.Length)):"NA"),
+                        "'" + (nDate!=null?nDate.Value.Substring(Math.Min(8,nDate.Value.Length)):"NA"),
+                        "", "HIGH", "Template", "ERROR", ctx.TemplateName, ctx.ConformanceLevel, ctx.TemplateId,
+                        ctx.DocumentRootId + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
+                        oid + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
+                        org,"'" + comment + "'","","","","","",""};
+                    var line = string.Join(delimiter, fields);
+                    retval.Add(line);
                 }
-
-                // report - schematron information quality rules
-                if (ctx.AdditonalRulesValidationResult.ResultXml != null) {
-                    var xml = XElement.Load(ctx.AdditonalRulesValidationResult.ResultXml.CreateNavigator().ReadSubtree());
-                    var issues = xml.Descendants("issue").ToList();
-                    // The service name is taken from the first ServiceName element anywhere in the
-                    // result, or is empty when there is none.
-                    var serviceName = xml.Descendants("ServiceName").ToList();
-                    var firstServiceName = serviceName.Count > 0 ? serviceName[0].Value : "";
-
-                    foreach (var issue in issues) {
-                        var message = issue.Descendants("message").Select(cd => cd.Value).FirstOrDefault();
-                        var flag = issue.Descendants("flag").Select(cd => cd.Value).FirstOrDefault();
-                        var comment = message.Replace(Environment.NewLine, " ").Replace("\t", " ").Replace("\r", " ")
-                            .Replace("\n", " ").Replace("  ", " ").Trim();
-                        var impact = "";
-                        // Priority is taken from a word in parentheses followed by a colon, with 1
-                        // to 20 characters before the parenthesis. For example, 'Rule 7 (MEDIUM):
-                        // text' gives MEDIUM.
-                        var m = Regex.Match(comment, @"^.{1,20}\((\w+?)\)\:");
-                        if (m.Success && m.Groups.Count > 1) {
-                            impact = m.Groups[1].Value;
-                        }
-                        // The length guard keeps Substring(0, 10) in range. A comment whose first
-                        // ten characters contain '(Line:' is set to HIGH, overriding the regex
-                        // match.
-                        if (comment.Length > 9 && comment.Substring(0, 10).Contains("(Line:"))
-                            impact = "HIGH";
-                        // Classification is the issue's flag, or ERROR when the flag is missing or
-                        // empty. The conformance and template id columns stay empty for these
-                        // rows.
-                        var fields = new List<string> {
-                            "'" + (nDate!=null?nDate.Value.Substring(0,Math.Min(8,nDate.Value.Length)):"NA"),
-                            "'" + (nDate!=null?nDate.Value.Substring(Math.Min(8,nDate.Value.Length)):"NA"), 
-                            "", impact ?? "", "Conformance", string.IsNullOrEmpty(flag)?"ERROR":flag, ctx.TemplateName, "", "",
-                            ctx.DocumentRootId + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
-                            oid + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
-                            org,"'" + comment + "'","","","","","",""};
-                        var line = string.Join(delimiter, fields);
-                        // A row is dropped only when the service name starts with 'Information
-                        // Quality Rules' and the comment also starts with the incomplete
-                        // ClinicalDocument message. Every other issue is kept.
-                        if (!firstServiceName.StartsWith("Information Quality Rules") || (!comment.StartsWith("(Line:2 Pos:2) The element 'ClinicalDocument' in namespace 'urn:hl7-org:v3' has incomplete content")))
-                            retval.Add(line);
-                    }
-                }
-
-                // Report - xml packager errors
-                if (ctx.PackageValidationResult.ResultXml != null) {
-                    var xml = XElement.Load(ctx.PackageValidationResult.ResultXml.CreateNavigator().ReadSubtree());
-                    var testDataItems = xml.Descendants("TestDataItem").ToList();
-                    foreach (var issue in testDataItems) {
-                        var reference = issue.Descendants("Reference").Select(cd => cd.Value).FirstOrDefault();
-                        var description = issue.Descendants("Description").Select(cd => cd.Value).FirstOrDefault();
-                        var message = issue.Descendants("Message").Select(cd => cd.Value).FirstOrDefault();
-                        var rating = issue.Descendants("Rating").Select(cd => cd.Value).FirstOrDefault();
-                        // A packaging item gives no row when it has no description or message, or
-                        // when its message starts with Pass or Not Run.
-                        if (description==null || message==null || message.StartsWith("Pass") || message.StartsWith("Not Run"))
-                            continue;
-                        // The comment reads 'reference: description: message', flattened to one
-                        // line. A missing reference leaves the text before the first colon blank.
-                        var comment = (reference + ": " + description + ": " + message).Replace(Environment.NewLine, " ")
-                        .Replace("\t", " ").Replace("\r", " ").Replace("\n", " ").Replace("  ", " ").Trim();
-                        // Priority is the item's Rating, or empty when there is none. Type is
-                        // Packaging.
-                        var fields = new List<string> {
-                            "'" + (nDate!=null?nDate.Value.Substring(0,Math.Min(8,nDate.Value.Length)):"NA"),
-                            "'" + (nDate!=null?nDate.Value.Substring(Math.Min(8,nDate.Value.Length)):"NA"),
-                            "", rating ?? "", "Packaging", "ERROR", ctx.TemplateName, "", "",
-                            ctx.DocumentRootId + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
-                            oid + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
-                            org,"'" + comment + "'","","","","","",""};
-                        var line = string.Join(delimiter, fields);
-                        retval.Add(line);
-                    }
-                }
-
             }
-            catch (Exception) {
-                throw;
+
+            // report - schematron information quality rules
+            if (ctx.AdditonalRulesValidationResult.ResultXml != null) {
+                var xml = XElement.Load(ctx.AdditonalRulesValidationResult.ResultXml.CreateNavigator().ReadSubtree());
+                var issues = xml.Descendants("issue").ToList();
+                // The service name is taken from the first ServiceName element anywhere in the
+                // result, or is empty when there is none.
+                var serviceName = xml.Descendants("ServiceName").ToList();
+                var firstServiceName = serviceName.Count > 0 ? serviceName[0].Value : "";
+
+                foreach (var issue in issues) {
+                    var message = issue.Descendants("message").Select(cd => cd.Value).FirstOrDefault();
+                    var flag = issue.Descendants("flag").Select(cd => cd.Value).FirstOrDefault();
+                    var comment = message.Replace(Environment.NewLine, " ").Replace("\t", " ").Replace("\r", " ")
+                        .Replace("\n", " ").Replace("  ", " ").Trim();
+                    var impact = "";
+                    // Priority is taken from a word in parentheses followed by a colon, with 1
+                    // to 20 characters before the parenthesis. For example, 'Rule 7 (MEDIUM):
+                    // text' gives MEDIUM.
+                    var m = Regex.Match(comment, @"^.{1,20}\((\w+?)\)\:");
+                    if (m.Success && m.Groups.Count > 1) {
+                        impact = m.Groups[1].Value;
+                    }
+                    // The length guard keeps Substring(0, 10) in range. A comment whose first
+                    // ten characters contain '(Line:' is set to HIGH, overriding the regex
+                    // match.
+                    if (comment.Length > 9 && comment.Substring(0, 10).Contains("(Line:"))
+                        impact = "HIGH";
+                    // Classification is the issue's flag, or ERROR when the flag is missing or
+                    // empty. The conformance and template id columns stay empty for these
+                    // rows.
+                    var fields = new List<string> {
+                        "'" + (nDate!=null?nDate.Value.Substring(0,Math.Min(8,nDate.Value.Length)):"NA"),
+                        "'" + (nDate!=null?nDate.Value.Substring(Math.Min(8,nDate.Value.Length)):"NA"), 
+                        "", impact ?? "", "Conformance", string.IsNullOrEmpty(flag)?"ERROR":flag, ctx.TemplateName, "", "",
+                        ctx.DocumentRootId + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
+                        oid + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
+                        org,"'" + comment + "'","","","","","",""};
+                    var line = string.Join(delimiter, fields);
+                    // A row is dropped only when the service name starts with 'Information
+                    // Quality Rules' and the comment also starts with the incomplete
+                    // ClinicalDocument message. Every other issue is kept.
+                    if (!firstServiceName.StartsWith("Information Quality Rules") || (!comment.StartsWith("(Line:2 Pos:2) The element 'ClinicalDocument' in namespace 'urn:hl7-org:v3' has incomplete content")))
+                        retval.Add(line);
+                }
+            }
+
+            // Report - xml packager errors
+            if (ctx.PackageValidationResult.ResultXml != null) {
+                var xml = XElement.Load(ctx.PackageValidationResult.ResultXml.CreateNavigator().ReadSubtree());
+                var testDataItems = xml.Descendants("TestDataItem").ToList();
+                foreach (var issue in testDataItems) {
+                    var reference = issue.Descendants("Reference").Select(cd => cd.Value).FirstOrDefault();
+                    var description = issue.Descendants("Description").Select(cd => cd.Value).FirstOrDefault();
+                    var message = issue.Descendants("Message").Select(cd => cd.Value).FirstOrDefault();
+                    var rating = issue.Descendants("Rating").Select(cd => cd.Value).FirstOrDefault();
+                    // A packaging item gives no row when it has no description or message, or
+                    // when its message starts with Pass or Not Run.
+                    if (description==null || message==null || message.StartsWith("Pass") || message.StartsWith("Not Run"))
+                        continue;
+                    // The comment reads 'reference: description: message', flattened to one
+                    // line. A missing reference leaves the text before the first colon blank.
+                    var comment = (reference + ": " + description + ": " + message).Replace(Environment.NewLine, " ")
+                    .Replace("\t", " ").Replace("\r", " ").Replace("\n", " ").Replace("  ", " ").Trim();
+                    // Priority is the item's Rating, or empty when there is none. Type is
+                    // Packaging.
+                    var fields = new List<string> {
+                        "'" + (nDate!=null?nDate.Value.Substring(0,Math.Min(8,nDate.Value.Length)):"NA"),
+                        "'" + (nDate!=null?nDate.Value.Substring(Math.Min(8,nDate.Value.Length)):"NA"),
+                        "", rating ?? "", "Packaging", "ERROR", ctx.TemplateName, "", "",
+                        ctx.DocumentRootId + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
+                        oid + (ctx.DocumentExtId!=""?"^" + ctx.DocumentExtId:""),
+                        org,"'" + comment + "'","","","","","",""};
+                    var line = string.Join(delimiter, fields);
+                    retval.Add(line);
+                }
             }
 
             return retval;
